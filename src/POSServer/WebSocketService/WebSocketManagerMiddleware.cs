@@ -1,0 +1,61 @@
+using System.Net.WebSockets;
+using System.Text;
+
+namespace POSServer.WebSocketService
+{
+  public class WebSocketManagerMiddleware
+  {
+    private readonly RequestDelegate _next;
+
+    private readonly WebSocketConnection _connection;
+
+    public WebSocketManagerMiddleware(RequestDelegate next, WebSocketConnection connection)
+    {
+      _next = next;
+      _connection = connection;
+    }
+
+    public async Task InvokeAsync(HttpContext context)
+    {
+      if (context.WebSockets.IsWebSocketRequest)
+      {
+        var socket = await context.WebSockets.AcceptWebSocketAsync();
+        var path = context.Request.Path;
+
+        _connection.OnOpen(socket);
+
+        await Receive(socket, (result, buffer) =>
+        {
+          switch (result.MessageType)
+          {
+            case WebSocketMessageType.Text:
+              string m = Encoding.UTF8.GetString(buffer, 0, result.Count);
+              _connection.OnMessage(socket, m);
+              break;
+            case WebSocketMessageType.Binary:
+              _connection.OnBinary(socket, buffer);
+              break;
+            case WebSocketMessageType.Close:
+              _connection.OnClose(socket);
+              break;
+          }
+        });
+      }
+      else
+      {
+        await _next(context);
+      }
+    }
+
+    private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handler)
+    {
+      byte[] buffer = new byte[1024];
+
+      while (socket.State == WebSocketState.Open)
+      {
+        var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
+        handler(result, buffer);
+      }
+    }
+  }
+}

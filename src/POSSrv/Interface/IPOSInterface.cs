@@ -1,0 +1,10 @@
+using POSSrv.Model;
+
+namespace POSSrv.Interface
+{
+    public interface IPOSInterface
+    {
+        public BaseResponseDTO Settlement(string merchant_id = "");
+        public BaseResponseDTO PrintLastSettleCopy(string merchant_id = "");
+    }
+}

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+
+
+public class Const<defConsts, TValue> where defConsts : struct, Enum
+{
+    private readonly Dictionary<defConsts, TValue> _values = new();
+
+    public TValue this[defConsts key]
+    {
+        get
+        {
+            if (_values.ContainsKey(key))
+                return ConvertValue<TValue>(_values[key]!);
+            else
+                return ConvertValue<TValue>("")!;
+        }
+        set { _values[key] = ConvertValue<TValue>(value)!; }
+    }
+
+    public void Add(defConsts key, TValue value)
+    {
+        _values.Add(key, value);
+    }
+
+    public TValue GetValue(defConsts key)
+    {
+        if (_values.ContainsKey(key))
+        {
+            return _values[key];
+        }
+        else
+        {
+            throw new KeyNotFoundException("The specified key was not found.");
+        }
+    }
+
+    private T ConvertValue<T>(object value)
+    {
+        if (value is T)
+        {
+            return (T)value;
+        }
+        else
+        {
+            try
+            {
+                return (T)Convert.ChangeType(value, typeof(T));
+            }
+            catch (InvalidCastException)
+            {
+                throw new ArgumentException($"Cannot convert value of type {value.GetType()} to {typeof(T)}");
+            }
+        }
+    }
+
+    public IEnumerator<KeyValuePair<defConsts, TValue>> GetEnumerator()
+    {
+        return (IEnumerator<KeyValuePair<defConsts, TValue>>)_values.GetEnumerator();
+    }
+}

@@ -1,0 +1,200 @@
+using Newtonsoft.Json.Converters;
+using Newtonsoft.Json;
+using POSServer;
+using System.Text.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Serilog;
+using System.Linq;
+
+namespace POSServer
+{
+    public class DeviceConfig
+    {
+        private readonly object lockDevice = new object();
+
+        private Dictionary<string, DeviceDTO> POSTerminals = new Dictionary<string, DeviceDTO>();
+
+        public int Count { get { return POSTerminals.Count; } }
+
+        // Сохранения настроек устройства по файлам
+        public string fileConfig = string.Empty;
+
+        public DeviceConfig()
+        {
+        }
+
+        public DeviceConfig(string fname)
+        {
+            fileConfig = fname;
+            LoadConfig(fname);
+        }
+
+        public bool LoadConfig(string fname)
+        {
+            bool result = false;
+
+            if (File.Exists(fname))
+            {
+                using (StreamReader r = new StreamReader(fname))
+                {
+                    // Read configuration
+                    try
+                    {
+                        var POSTerms = JsonConvert.DeserializeObject<List<DeviceDTO>>(r.ReadToEnd());
+
+                        foreach (var i in POSTerms)
+                        {
+                            if (i != null)
+                            {
+                                if (i.model == DeviceModel.Ingenico_Desk_3200)
+                                {
+                                    i.model = DeviceModel.Ingenico_All;
+                                }
+
+                                if (i.protocol == ProtocolType.none)
+                                {
+                                    i.protocol = POSServer.POSTerminals.Terminals.GetProtocolType(i.model);
+                                }
+                            }
+
+                            Add(i.id, i);
+                            Program.devices.Add(i.id, new POSServer.Device(i));
+                        }
+                        Serilog.Log.Information("Load devices > " + JsonConvert.SerializeObject(Program.devices));
+
+                        result = true;
+
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Fatal(ex, "Unhandled error");
+                    }
+                }
+            }
+
+            return result;
+
+        }
+
+        public bool SaveConfig()
+        {
+            if (String.IsNullOrEmpty(fileConfig)) return false;
+
+            try
+            {
+
+                if (!File.Exists(fileConfig))
+                {
+                    // Determine whether a path is a directory or a file
+                    var dir_config = System.IO.Path.GetDirectoryName(fileConfig);
+                    if (!String.IsNullOrEmpty(dir_config) && !Directory.Exists(dir_config))
+                        Directory.CreateDirectory(dir_config);
+                }
+
+                var _POSTerminals = new List<DeviceDTO>();
+
+                foreach (var pos in this.POSTerminals)
+                {
+                    pos.Value.connected = false;
+                    _POSTerminals.Add(pos.Value);
+                }
+
+                var JSON = JsonConvert.SerializeObject(_POSTerminals, Formatting.None, new JsonSerializerSettings
+                {
+                    Converters = new List<JsonConverter> { new StringEnumConverter() }
+                });
+                using (StreamWriter outputFile = new StreamWriter(fileConfig))
+                {
+                    outputFile.WriteLine(JSON); // Write the file.
+                    outputFile.Flush();
+                    outputFile.Close();
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Fatal(ex, "Unhandled error");
+                return false;
+            }
+            return true;
+        }
+
+        // Добавления POS для обслуживания
+        public string RegisterDevice(DeviceDTO device)
+        {
+            if (String.IsNullOrWhiteSpace(device.id))
+            {
+                Guid newId = Guid.NewGuid();
+                device.id = newId.ToString();
+            }
+
+            Add(device.id, device);
+            return device.id;
+        }
+
+        public void Add(string device_id, DeviceDTO config)
+        {
+            if (POSTerminals.ContainsKey(device_id))
+            {
+                POSTerminals[device_id] = config;
+            }
+            else
+            {
+                POSTerminals.Add(device_id, config);
+            }
+        }
+
+        public bool Delete(string device_id)
+        {
+            bool result = true;
+            lock (POSTerminals)
+            {
+                try
+                {
+                    if (POSTerminals.ContainsKey(device_id))
+                    {
+                        POSTerminals.Remove(device_id);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    result = false;
+                    Log.Fatal(ex, "Unhandled error");
+                }
+            }
+            return result;
+        }
+
+        public DeviceDTO GetDeviceConfig(string device_id)
+        {
+            DeviceDTO deviceConfig;
+            POSTerminals.TryGetValue(device_id, out deviceConfig);
+            return deviceConfig;
+        }
+
+        public bool SetDeviceConfig(DeviceDTO config)
+        {
+            if (POSTerminals.ContainsKey(config.id))
+            {
+                POSTerminals[config.id] = config;
+            }
+            else return false;
+            return true;
+        }
+
+        public DeviceDTO[] POSTerminalsInfo()
+        {
+
+            DeviceDTO[] devices = new DeviceDTO[0];
+            var res = devices.ToList();
+
+            foreach (KeyValuePair<string, DeviceDTO> kvp in POSTerminals)
+            {
+                res.Add(kvp.Value);
+            }
+            return res.ToArray();
+        }
+
+    }
+}
