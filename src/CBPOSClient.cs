@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace DllLoadUtils
+namespace POSServer.POSTerminals.Ingenico_linux
 {
     public class CBPOSClient
     {

@@ -5,10 +5,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Text.Json;
 using CardPay;
-using POSServer.Constants;
-using POSServer.Domain;
 using POSServer.Interface;
-using POSServer.Services;
 using Serilog;
 using WebSocketSharp;
 

@@ -2,10 +2,6 @@ using POSServer.Interface;
 using static POSServer.Interface.POSCode;
 using Serilog;
 using Newtonsoft.Json;
-using OnUtils.Tasks.DateTimeOper;
-using POSServer.Data;
-using OnUtils.Data;
-using OnUtils.Tasks;
 using static System.Net.Mime.MediaTypeNames;
 
 namespace POSServer.POSTerminals

@@ -113,7 +113,6 @@ namespace POSServer.Controllers
             return Ok("This is an HTTP GET request");
         }
 
-        [HttpGet]
         [Route("/api/test"), ApiExplorerSettings(IgnoreApi = true)]
         public async Task TestWebSocket()
         {

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using Newtonsoft.Json;
-using POSServer.Devices;
 using POSServer.Interface;
-using POSServer.Servers.POSDuplex.Models;
 using Serilog;
 
 namespace POSServer.DataStorage

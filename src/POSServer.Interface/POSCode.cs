@@ -65,6 +65,9 @@ public static class POSCode
         [Description("Error Crypto keys")] ErrorCryptoKeys = 9206,
         [Description("Card reader is not connected")] CardReaderIsNotConnected = 9207,
         [Description("Transaction is already complete")] TransactionIsAlreadyComplete = 9208,
+        [Description("Ethernet connection error")] EthConnectionError = 9209,
+        [Description("Error opening serial port")] SerialPortOpenError = 9210,
+        [Description("Serial port timed out")] SerialPortTimeout = 9211,
         [Description("Exception error")]  Exception = 9999
     }
     

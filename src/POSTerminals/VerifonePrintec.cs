@@ -1,9 +1,7 @@
 using CardPay;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using POSServer.Concrete;
 using POSServer.Interface;
-using POSServer.Service;
 using Serilog;
 using Serilog.Debugging;
 using System;

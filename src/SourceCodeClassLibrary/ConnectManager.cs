@@ -6,13 +6,9 @@ using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using POSServer.Interface;
-using static POSServer.Interface.TransactionConstants;
 using System.Net.Sockets;
 using System.ComponentModel;
-using static POSServer.POSTerminals.POSStatus;
-using static POSServer.POSTerminals.POSReports;
 using System.IO.Ports;
-using static POSServer.POSTerminals.POSPacket;
 using Serilog;
 
 namespace POSServer.POSTerminals

@@ -1,6 +1,4 @@
 using POSServer.Interface;
-using POSServer.Interface.POSCode;
-using POSServer.Exceptions;
 using Newtonsoft.Json.Linq;
 using Serilog;
 using System;

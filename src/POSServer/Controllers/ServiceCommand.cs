@@ -1,7 +1,6 @@
 using POSServer.DataStorage;
 using POSServer.Interface;
 using Newtonsoft.Json;
-using POSServer.Interface.Entity;
 using POSServer.Models;
 
 namespace POSServer

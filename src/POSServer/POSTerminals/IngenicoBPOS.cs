@@ -2,7 +2,6 @@ using POSServer.Interface;
 using System;
 using Newtonsoft.Json;
 using Serilog;
-using POSServer.Enums;
 
 namespace POSServer.POSTerminals
 {

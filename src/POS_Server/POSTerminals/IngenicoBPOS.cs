@@ -1,8 +1,5 @@
 using System;
 using System.Diagnostics;
-using BPOSOCXC3;
-using ElnedorPOSLibrary;
-using Mighty;
 
 namespace POSServer.POSTerminals
 {

@@ -1,6 +1,5 @@
 using Serilog;
 using System.Linq.Expressions;
-using POSServer.Response;
 using POSServer.Interface;
 using System.Collections.Generic;
 

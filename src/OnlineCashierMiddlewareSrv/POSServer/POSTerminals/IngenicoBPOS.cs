@@ -2,14 +2,12 @@ using POSServer;
 using POSServer.POSTerminals;
 using Serilog;
 using static POSServer.Interface.POSCode;
-using static POSServer.Interface.POSTerminalServer;
 using System;
 using POSServer.Interface;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 using System.IO.Ports;
 using System.Net.Mail;
-using static POSServer.Interface.POSLanguage;
 using RestSharp;
 
 

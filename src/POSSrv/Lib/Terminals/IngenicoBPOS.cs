@@ -7,30 +7,18 @@ using System.IO;
 
 using Newtonsoft.Json;
 
-using POSServer.Core.Module;
 using POSServer.Interface;
 using POSServer.Controllers;
 
-using static POSServer.POSTerminals.RS485.UX.Menu;
 using Serilog;
 using System.Reflection.PortableExecutable;
-using static POSServer.POSTerminals.RS485.Protocol.Magic;
-using POSServer.POSTerminals.RS485.Protocol.Fields;
-using POSServer.POSTerminals.RS485.Protocol;
 using static System.Net.Mime.MediaTypeNames;
 using System.Diagnostics.Metrics;
-using static POSServer.POSTerminals.RS485.UX.Network;
 using System.Data.Common;
 using Microsoft.Extensions.Primitives;
 using System.Collections.Concurrent;
-using POSServer.POSTerminals.RS485.UX;
 
 using System.Xml.Serialization;
-using POSServer.POSTerminals.RS485;
-using POSServer.POSTerminals.RS485.Protocol.Dialogs;
-using POSServer.POSTerminals.RS485.Protocol.Sessions;
-using POSServer.POSTerminals.Managers;
-using static POSServer.POSTerminals.RS485.UX.Functions;
 
 namespace POSServer.POSTerminals
 {
@@ -209,7 +197,7 @@ namespace POSServer.POSTerminals
 
             Dictionary<int, string> acquires = new Dictionary<int, string>();
 
-            POSServer.Controllers.Merchant[] merchants = new POSServer.Controllers.Merchant[acquires.Count];
+            POSServer.Merchant[] merchants = new POSServer.Merchant[acquires.Count];
 
             return new Merchants() { merchants = merchants };
         }
@@ -322,7 +310,7 @@ namespace POSServer.POSTerminals
         {
             switch (deviceDTO.properties)
             {
-                case POSServer.Controllers.RS232ConnectProperties
+                case RS232ConnectProperties
                 properties:
                     if (properties.port != 0)
                         mode = "commopen";
@@ -331,7 +319,7 @@ namespace POSServer.POSTerminals
                     defaultMerchant = properties.merchant_id;
 
                     break;
-                case POSServer.Controllers.LinuxRS232ConnectProperties
+                case LinuxRS232ConnectProperties
                 properties:
                     if (!String.IsNullOrEmpty(properties.port))
                         mode = "commopen";

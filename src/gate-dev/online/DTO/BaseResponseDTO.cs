@@ -1,11 +1,14 @@
 using System.CodeDom.Compiler;
 using Newtonsoft.Json;
 
-namespace POSSrv
+namespace POSServer.Models
 {
     [GeneratedCode("NJsonSchema", "10.3.1.0 (Newtonsoft.Json v11.0.0.0)")]
     public class BaseResponseDTO
     {
+        [JsonProperty("id", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
+        public string id { get; set; }
+
         [JsonProperty("message", Required = Required.Default, NullValueHandling = NullValueHandling.Ignore)]
         public string msg { get; set; }
 

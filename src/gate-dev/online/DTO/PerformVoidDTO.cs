@@ -1,11 +1,14 @@
 using System.CodeDom.Compiler;
 using Newtonsoft.Json;
 
-namespace POSSrv
+namespace POSServer.Models
 {
     [GeneratedCode("NJsonSchema", "10.3.1.0 (Newtonsoft.Json v11.0.0.0)")]
     public class PerformVoidDTO
     {
+        [JsonProperty("id", Required = Required.Default)]
+        public string id { get; set; }
+
         [JsonProperty("merchant_id", Required = Required.Default)]
         public string? merchant_id { get; set; }
 
@@ -17,5 +20,8 @@ namespace POSSrv
 
         [JsonProperty("amount", Required = Required.Default)]
         public ulong amount { get; set; } = 0;
+
+        [JsonProperty("discount", Required = Required.Default)]
+        public ulong discount { get; set; } = 0;
     }
 }

@@ -130,6 +130,7 @@ namespace POSServer
             }
 
             Add(device.id, device);
+            if (!Program.devices.ContainsKey(device.id)) Program.devices.Add(device.id, new Device(device));
             return device.id;
         }
 

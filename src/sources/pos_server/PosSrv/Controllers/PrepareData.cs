@@ -2,8 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Serilog;
 using System.Net;
 using Newtonsoft.Json;
-using POSServer.Models.Common;
-using POSServer.Controllers.DTOs.POSReporter;
 using static POSServer.Interface.POSCode;
 
 namespace POSServer.Controllers
