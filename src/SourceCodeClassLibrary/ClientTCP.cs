@@ -83,6 +83,16 @@ namespace POSServer.POSTerminals
                 client.Dispose();
         }
 
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            return streamBuffer.Read(buffer, offset, count);
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            streamBuffer.Write(buffer, offset, count);
+        }
+
         public System.IO.Stream streamBuffer
         {
             get

@@ -101,6 +101,7 @@ namespace POSServer.POSTerminals
         private byte[] ExecuteCommandOnTerminal(byte[] cmd)
         {
             var buffer = new byte[1024];
+            client.Write(cmd, 0, cmd.Length);
             
             int read;
             using (var stream = new MemoryStream())
@@ -108,6 +109,11 @@ namespace POSServer.POSTerminals
                 while ((read = client.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     stream.Write(buffer, 0, read);
+                    if (buffer[read - 1] == 0x00)
+                    {
+                        stream.SetLength(stream.Length - 1);
+                        break;
+                    }
                 }
                 return stream.ToArray();
             }

@@ -1328,7 +1328,7 @@ namespace POSServer.POSTerminals
                 Int32 bytes = nstream.Read(data, 0, data.Length);
                 object? obj;
                 if (Response(Encoding.UTF8.GetString(data, 0, bytes), out obj))
-                    bankAcquirers = obj as Dictionary<int, string>;
+                    bankAcquirers = (obj as List<Merchant>)?.ToDictionary(m => int.Parse(m.id), m => m.name);
                 nstream.Close();
                 client.Close();
             }

@@ -359,6 +359,18 @@ namespace POSServer.POSTerminals
                 client.Dispose();
         }
 
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (!client.IsOpen) client.Open();
+            return client.Read(buffer, offset, count);
+        }
+
+        public override void Write(byte[] buffer, int offset, int count)
+        {
+            if (!client.IsOpen) client.Open();
+            client.Write(buffer, offset, count);
+        }
+
         public Stream streamBuffer
         {
             get
