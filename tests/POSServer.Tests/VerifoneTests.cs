@@ -1,0 +1,93 @@
+namespace POSServer.Tests
+{
+    // A device of protocol VerifonePrintec, driven through the CardPay stand-in.
+    public class VerifoneTests : IClassFixture<Server>
+    {
+        private readonly Server server;
+        private const string Tcp = "{\"mode\":\"tcp\",\"host\":\"127.0.0.1\",\"port\":7000,\"merchant_id\":\"1000001\"}";
+
+        public VerifoneTests(Server server)
+        {
+            this.server = server;
+            server.Register("vf", "VerifonePrintec", Tcp, "Verifone_All", "avalbank").Wait();
+        }
+
+        [Fact]
+        public async Task Ping_answers_success()
+        {
+            var (status, body) = await server.Get("/api/pos/vf/ping");
+            Assert.Equal(200, status);
+            Assert.True(body.GetProperty("success").GetBoolean());
+        }
+
+        [Fact]
+        public async Task Purchase_is_approved_and_an_amount_of_zero_declined()
+        {
+            var (status, body) = await server.Post("/api/pos/vf/purchase", "{\"id\":\"vf-p1\",\"amount\":1500}");
+            Assert.Equal(200, status);
+            Assert.Equal(1500, body.GetProperty("result").GetProperty("amount").GetInt32());
+            Assert.Equal("1000001", body.GetProperty("result").GetProperty("merchant_id").GetString());
+            Assert.False(string.IsNullOrEmpty(body.GetProperty("result").GetProperty("rrn").GetString()));
+
+            (status, body) = await server.Post("/api/pos/vf/purchase", "{\"id\":\"vf-p2\",\"amount\":0}");
+            Assert.Equal(503, status);
+            Assert.Equal(9026, body.GetProperty("code").GetInt32());
+        }
+
+        [Fact]
+        public async Task Cancel_refunds_a_purchase()
+        {
+            string rrn = (await server.Post("/api/pos/vf/purchase", "{\"amount\":700}")).body.GetProperty("result").GetProperty("rrn").GetString();
+            var (status, body) = await server.Post("/api/pos/vf/cancel", $"{{\"amount\":700,\"rrn\":\"{rrn}\"}}");
+            Assert.Equal(200, status);
+            Assert.Equal(2, body.GetProperty("result").GetProperty("txn_type").GetInt32());
+        }
+
+        [Fact]
+        public async Task Last_result_is_the_last_purchase()
+        {
+            await server.Post("/api/pos/vf/purchase", "{\"id\":\"vf-last\",\"amount\":300}");
+            var (status, body) = await server.Get("/api/pos/vf/last-result");
+            Assert.Equal(200, status);
+            Assert.Equal("vf-last", body.GetProperty("id").GetString());
+            Assert.Equal(300, body.GetProperty("result").GetProperty("amount").GetInt32());
+        }
+
+        [Fact]
+        public async Task Merchants_are_read_from_the_host_records()
+        {
+            var (status, body) = await server.Post("/api/devices/avalbank/VerifonePrintec/merchants", Tcp);
+            Assert.Equal(200, status);
+            Assert.Equal("1000001", body.GetProperty("merchants")[0].GetProperty("id").GetString());
+            Assert.Equal(2, body.GetProperty("merchants").GetArrayLength());
+        }
+
+        [Fact]
+        public async Task Information_gives_serial_number_and_version()
+        {
+            var (status, body) = await server.Post("/api/device/VerifonePrintec/information", Tcp);
+            Assert.Equal(200, status);
+            Assert.Contains("S/N", body.GetProperty("result").GetProperty("terminal_info").GetString());
+        }
+
+        [Fact]
+        public async Task Settlement_reports_the_totals_then_clears_them()
+        {
+            await server.Post("/api/pos/vf/settlement");
+            await server.Post("/api/pos/vf/purchase", "{\"amount\":1000}");
+            await server.Post("/api/pos/vf/purchase", "{\"amount\":250}");
+            var result = (await server.Post("/api/pos/vf/settlement")).body.GetProperty("result");
+            Assert.Equal(2, result.GetProperty("totals_debit_num").GetInt32());
+            Assert.Equal(1250, result.GetProperty("totals_debit_amt").GetInt32());
+            Assert.Equal(0, (await server.Post("/api/pos/vf/settlement")).body.GetProperty("result").GetProperty("totals_debit_num").GetInt32());
+        }
+
+        [Fact]
+        public async Task Purchase_on_an_unknown_device_is_DeviceNotFound()
+        {
+            var (status, body) = await server.Post("/api/pos/no-such-device/purchase", "{\"amount\":100}");
+            Assert.Equal(503, status);
+            Assert.Equal(9012, body.GetProperty("code").GetInt32());
+        }
+    }
+}
