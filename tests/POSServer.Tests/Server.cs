@@ -40,6 +40,8 @@ namespace POSServer.Tests
                 RedirectStandardError = true,
                 UseShellExecute = false
             };
+            // The statistics that a purchase sends go to a closed loopback port, not out of the machine.
+            info.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9";
             process = Process.Start(info);
             process.OutputDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.ErrorDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
