@@ -18,13 +18,10 @@ namespace POSServer
             device = Program.deviceConfig.GetDeviceConfig(device_id);
             if (device == null)
                 throw new ServiceCommandsExceptions(POSCode.Code(POSCode.Status.DeviceNotFound), POSCode.Description(POSCode.Status.DeviceNotFound, "en"));
-            lock (Program.deviceObject)
+            if (!Program.deviceObject.TryGetValue(device_id, out driver) || driver == null)
             {
-                if (!Program.deviceObject.TryGetValue(device_id, out driver) || driver == null)
-                {
-                    driver = CreateDriver(device);
-                    Program.deviceObject[device_id] = driver;
-                }
+                driver = CreateDriver(device);
+                Program.deviceObject[device_id] = driver;
             }
             POSInterface = driver;
         }
