@@ -542,9 +542,10 @@ namespace POSServer.Controllers
                             }
                             break;
                         case ProtocolType.PrivatJSON:
+                        case ProtocolType.VerifonePrintec:
                             if (Terminal == null)
                             {
-                                Terminal = new PrivatJSON(devConf);
+                                Terminal = devConf.protocol == ProtocolType.PrivatJSON ? new PrivatJSON(devConf) : new VerifonePrintec(devConf);
                                 Program.deviceObject.Add(devConf.id, Terminal);
                             }
                             var rezPingJSON = Terminal.Ping();

@@ -328,42 +328,26 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO GetBatchTotals(string merchant_id = "")
         {
             Log.Information($"Start run command \"GetBatchTotals({merchant_id})\"");
-            object res = null;
-
-            using (CommandBlock block = new CommandBlock(_driver, _NeedReconnect))
-            {
-                
-            }
-
-            return (BaseResponseDTO)res;
+            return RunBatchCommand(Action.SalesTotals, merchant_id);
         }
         public override BaseResponseDTO PrintBatchTotals(string merchant_id = "")
         {
             Log.Information($"Start run command \"PrintBatchTotals({merchant_id})\"");
-            object res = null;
-
-            using (CommandBlock block = new CommandBlock(_driver, _NeedReconnect))
-            {
-
-            }
-
-            return (BaseResponseDTO)res;
+            return RunBatchCommand(Action.SalesPrintTotals, merchant_id);
         }
         public override BaseResponseDTO PrintBatchJournal(string merchant_id = "")
         {
             Log.Information($"Start run command \"PrintBatchJournal({merchant_id})\"");
-            object res = null;
-
-            using (CommandBlock block = new CommandBlock(_driver, _NeedReconnect))
-            {
-
-            }
-
-            return (BaseResponseDTO)res;
+            return RunBatchCommand(Action.SalesPrintJournal, merchant_id);
         }
         public override BaseResponseDTO Settlement(string merchant_id = "")
         {
             Log.Information($"Start run command \"Settlement({merchant_id})\"");
+            return RunBatchCommand(Action.SalesSettlement, merchant_id);
+        }
+
+        private BaseResponseDTO RunBatchCommand(Action action, string merchant_id)
+        {
             BaseResponseDTO res = new BaseResponseDTO();
 
             using (CommandBlock block = new CommandBlock(_driver, _NeedReconnect))
@@ -380,7 +364,7 @@ namespace POSServer.POSTerminals
                 }
                 try
                 {
-                    var tmp = block.RunCommand(Action.SalesSettlement, parameters);
+                    var tmp = block.RunCommand(action, parameters);
 
                     switch (tmp)
                     {
@@ -419,14 +403,7 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO PrintLastSettleCopy(string merchant_id = "")
         {
             Log.Information($"Start run command \"PrintLastSettleCopy({merchant_id})\"");
-            object res = null;
-
-            using (CommandBlock block = new CommandBlock(_driver, _NeedReconnect))
-            {
-
-            }
-
-            return (BaseResponseDTO)res;
+            return RunBatchCommand(Action.SalesSettlementCopy, merchant_id);
         }
 
         public override Result BreakCurrentCommand()

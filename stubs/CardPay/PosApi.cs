@@ -23,7 +23,11 @@ namespace CardPay
             GetRecordData,
             SalesSaleS,
             SalesRefundS,
-            SalesSettlement
+            SalesSettlement,
+            SalesTotals,
+            SalesPrintTotals,
+            SalesPrintJournal,
+            SalesSettlementCopy
         }
 
         public enum Response
@@ -76,6 +80,7 @@ namespace CardPay
         private static readonly string[][] hosts = { new[] { "1000001", "Main shop" }, new[] { "1000002", "Online shop" } };
         private static uint lastReceipt = 0;
         private static uint debitNumber = 0, debitAmount = 0, creditNumber = 0, creditAmount = 0;
+        private static uint[] settled = new uint[4];
 
         private readonly Dictionary<string, string> request = new Dictionary<string, string>();
         private Parameters answer = new Parameters();
@@ -169,16 +174,30 @@ namespace CardPay
                         creditAmount += amount;
                     }
                     return Response.CONFIRM;
+                case Action.SalesTotals:
+                case Action.SalesPrintTotals:
+                case Action.SalesPrintJournal:
+                    AddTotals(new[] { debitNumber, debitAmount, creditNumber, creditAmount });
+                    return Response.CONFIRM;
                 case Action.SalesSettlement:
-                    Add(POS_DEBIT_NUMBER, debitNumber.ToString());
-                    Add(POS_DEBIT_AMOUNT, debitAmount.ToString());
-                    Add(POS_CREDIT_NUMBER, creditNumber.ToString());
-                    Add(POS_CREDIT_AMOUNT, creditAmount.ToString());
+                    settled = new[] { debitNumber, debitAmount, creditNumber, creditAmount };
+                    AddTotals(settled);
                     debitNumber = debitAmount = creditNumber = creditAmount = 0;
+                    return Response.CONFIRM;
+                case Action.SalesSettlementCopy:
+                    AddTotals(settled);
                     return Response.CONFIRM;
                 default:
                     return Response.ERROR;
             }
+        }
+
+        private void AddTotals(uint[] totals)
+        {
+            Add(POS_DEBIT_NUMBER, totals[0].ToString());
+            Add(POS_DEBIT_AMOUNT, totals[1].ToString());
+            Add(POS_CREDIT_NUMBER, totals[2].ToString());
+            Add(POS_CREDIT_AMOUNT, totals[3].ToString());
         }
 
         private string Get(string name)

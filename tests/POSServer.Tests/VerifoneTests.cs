@@ -71,15 +71,31 @@ namespace POSServer.Tests
         }
 
         [Fact]
-        public async Task Settlement_reports_the_totals_then_clears_them()
+        public async Task Connect_marks_the_device_connected()
+        {
+            var (status, body) = await server.Post("/api/device/connect/vf");
+            Assert.Equal(200, status);
+            Assert.True(body.GetProperty("connected").GetBoolean());
+            Assert.True((await server.Get("/api/devices/vf")).body.GetProperty("connected").GetBoolean());
+        }
+
+        [Fact]
+        public async Task Batch_totals_settlement_and_its_copy()
         {
             await server.Post("/api/pos/vf/settlement");
             await server.Post("/api/pos/vf/purchase", "{\"amount\":1000}");
-            await server.Post("/api/pos/vf/purchase", "{\"amount\":250}");
-            var result = (await server.Post("/api/pos/vf/settlement")).body.GetProperty("result");
-            Assert.Equal(2, result.GetProperty("totals_debit_num").GetInt32());
-            Assert.Equal(1250, result.GetProperty("totals_debit_amt").GetInt32());
-            Assert.Equal(0, (await server.Post("/api/pos/vf/settlement")).body.GetProperty("result").GetProperty("totals_debit_num").GetInt32());
+            string rrn = (await server.Post("/api/pos/vf/purchase", "{\"amount\":250}")).body.GetProperty("result").GetProperty("rrn").GetString();
+            await server.Post("/api/pos/vf/cancel", $"{{\"amount\":250,\"rrn\":\"{rrn}\"}}");
+
+            foreach (string report in new[] { "get_batch_totals", "print_batch_totals/1000001", "print_batch_journal", "settlement", "print_last_settle_copy/1000001" })
+            {
+                var (status, body) = await server.Post("/api/pos/vf/" + report);
+                Assert.Equal(200, status);
+                Assert.Equal(2, body.GetProperty("result").GetProperty("totals_debit_num").GetInt32());
+                Assert.Equal(1250, body.GetProperty("result").GetProperty("totals_debit_amt").GetInt32());
+                Assert.Equal(250, body.GetProperty("result").GetProperty("totals_credit_amt").GetInt32());
+            }
+            Assert.Equal(0, (await server.Post("/api/pos/vf/get_batch_totals")).body.GetProperty("result").GetProperty("totals_debit_num").GetInt32());
         }
 
         [Fact]
