@@ -32,7 +32,8 @@ namespace POSSrv.WebSocketService
         {
             if (socket.State == WebSocketState.Open)
             {
-                await socket.SendAsync(new ArraySegment<byte>(Encoding.ASCII.GetBytes(message), 0, message.Length), WebSocketMessageType.Text, true, CancellationToken.None);
+                byte[] bytes = Encoding.UTF8.GetBytes(message);
+                await socket.SendAsync(new ArraySegment<byte>(bytes, 0, bytes.Length), WebSocketMessageType.Text, true, CancellationToken.None);
             }
         }
         public Action<WebSocket> OnOpen { get; set; } = new Action<WebSocket>((webSocket) => { });
@@ -81,7 +82,7 @@ namespace POSSrv.WebSocketService
                     switch (result.MessageType)
                     {
                         case WebSocketMessageType.Text:
-                            string str = Encoding.UTF8.GetString(_buffer, 0, result.Count);
+                            string str = Encoding.UTF8.GetString(_buffer);
                             OnMessage(_socket, str);
                             break;
                         case WebSocketMessageType.Close: OnClose(_socket); break;
@@ -96,10 +97,14 @@ namespace POSSrv.WebSocketService
         async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handler)
         {
             byte[] buffer = new byte[BufferSize];
+            var message = new MemoryStream();
             while (socket.State == WebSocketState.Open)
             {
                 WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                handler(result, buffer);
+                message.Write(buffer, 0, result.Count);
+                if (!result.EndOfMessage) continue;
+                handler(result, message.ToArray());
+                message.SetLength(0);
             }
         }
         public static async Task Acceptor(HttpContext context)
@@ -121,8 +126,8 @@ namespace POSSrv.WebSocketService
             //websocket://localhost:5050/api/devices/register - Регистрации/информация POS терминала
             //websocket://localhost:5050/api/devices/info     - Получить информацию о POS терминалах
             //websocket://localhost:5050/api/pos/saveconfig   - Сохранить конфигурации POS терминалов
-            //websocket://localhost:5050/api/pos/purchase/{device_id} - Выполнить покупку на указанном устройстве
-            //websocket://localhost:5050/api/pos/cancel/{device_id} - Отменить покупку на указанном устройстве
+            //websocket://localhost:5050/api/pos/{device_id}/purchase - Выполнить покупку на указанном устройстве
+            //websocket://localhost:5050/api/pos/{device_id}/cancel - Отменить покупку на указанном устройстве
             var id = (h.Uri).AbsolutePath;
             switch (id)
             {
@@ -313,20 +318,27 @@ namespace POSSrv.WebSocketService
                 WebSocket socket = await context.WebSockets.AcceptWebSocketAsync();
                 PathString pathString = context.Request.Path;
                 _connection.OnOpen(socket);
-                await Receive(socket, (result, buffer) =>
+                try
                 {
-                    switch (result.MessageType)
+                    await Receive(socket, (result, buffer) =>
                     {
-                        case WebSocketMessageType.Text:
-                            string data = Encoding.UTF8.GetString(buffer, 0, result.Count);
-                            _connection.OnMessage(socket, data);
-                            break;
-                        case WebSocketMessageType.Binary:
-                            _connection.OnBinary(socket, buffer);
-                            break;
-                        case WebSocketMessageType.Close: _connection.OnClose(socket); break;
-                    }
-                });
+                        switch (result.MessageType)
+                        {
+                            case WebSocketMessageType.Text:
+                                string data = Encoding.UTF8.GetString(buffer);
+                                _connection.OnMessage(socket, data);
+                                break;
+                            case WebSocketMessageType.Binary:
+                                _connection.OnBinary(socket, buffer);
+                                break;
+                            case WebSocketMessageType.Close: _connection.OnClose(socket); break;
+                        }
+                    });
+                }
+                catch (WebSocketException)
+                {
+                    _connection.OnClose(socket);
+                }
             }
             else
             {
@@ -337,10 +349,14 @@ namespace POSSrv.WebSocketService
         private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handler)
         {
             var buffer = new byte[1024];
+            var message = new MemoryStream();
             while (socket.State == WebSocketState.Open)
             {
                 var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-                handler(result, buffer);
+                message.Write(buffer, 0, result.Count);
+                if (!result.EndOfMessage) continue;
+                handler(result, message.ToArray());
+                message.SetLength(0);
             }
         }
     }

@@ -419,8 +419,11 @@ namespace POSServer.Controllers
             BaseResponseDTO response = new BaseResponseDTO();
             if (Program.deviceObject.TryGetValue(device_id, out POSInterfaceBase terminal))
             {
-                Program.deviceObject[device_id] = null;
-                Program.deviceObject.Remove(device_id);
+                lock (Program.deviceObject)
+                {
+                    Program.deviceObject[device_id] = null;
+                    Program.deviceObject.Remove(device_id);
+                }
                 DeviceDTO device = Program.deviceConfig.GetDeviceConfig(device_id);
                 if (device != null)
                 {
@@ -511,7 +514,7 @@ namespace POSServer.Controllers
                 return UnprocessableEntity(_validationError);
             }
 
-            DeviceDTO devOut = new DeviceDTO();
+            DeviceDTO devOut = devConf;
             POSInterfaceBase Terminal = null;
 
             if (!Program.deviceObject.TryGetValue(devConf.id, out Terminal) || !devConf.connected)
@@ -525,7 +528,7 @@ namespace POSServer.Controllers
                             if (Terminal == null)
                             {
                                 Terminal = new IngenicoBPOS(devConf);
-                                Program.deviceObject.Add(devConf.id, Terminal);
+                                lock (Program.deviceObject) Program.deviceObject.Add(devConf.id, Terminal);
                             }
                             var rezPing = Terminal.Ping();
                             if (rezPing.Success)
@@ -546,7 +549,7 @@ namespace POSServer.Controllers
                             if (Terminal == null)
                             {
                                 Terminal = devConf.protocol == ProtocolType.PrivatJSON ? new PrivatJSON(devConf) : new VerifonePrintec(devConf);
-                                Program.deviceObject.Add(devConf.id, Terminal);
+                                lock (Program.deviceObject) Program.deviceObject.Add(devConf.id, Terminal);
                             }
                             var rezPingJSON = Terminal.Ping();
                             if (rezPingJSON.Success)

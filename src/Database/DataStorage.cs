@@ -114,15 +114,14 @@ namespace POSServer.DataStorage
             {
                 terminalResponse.Id_Request = id_request;
             }
-            AddRequestData(terminalResponse);
-            return terminalResponse.Id_Request;
+            return AddRequestData(terminalResponse) ? terminalResponse.Id_Request : null;
         }
 
         
-        public void AddResponse(string id_terminal, string id_request, object data)
+        public bool AddResponse(string id_terminal, string id_request, object data)
         {
             var dateCreate = DateTime.Now;
-            if (string.IsNullOrEmpty(id_request)) return;
+            if (string.IsNullOrEmpty(id_request)) return false;
             Log.Information("Update request '" + id_request + "' to database ...");
             try
             {
@@ -169,6 +168,7 @@ namespace POSServer.DataStorage
                         {
                             dbManager.ExecuteNonQuery(query, parameters, true);
                         }
+                        return true;
                     }
                     catch (Exception e)
                     {
@@ -180,9 +180,10 @@ namespace POSServer.DataStorage
             {
                 Log.Fatal(e.Message ?? "");
             }
+            return false;
         }
 
-        private void AddRequestData(TerminalResponse terminalResponse)
+        private bool AddRequestData(TerminalResponse terminalResponse)
         {
             Log.Information("Add request'" + terminalResponse.Id_Request + "' to database ...");
             var parameters = new Dictionary<string, object>
@@ -206,12 +207,14 @@ namespace POSServer.DataStorage
                         if(values.Count == 0)
                             dbManager.ExecuteNonQuery(insertQuery, parameters, true);
                     }
+                    return true;
                 }
                 catch (Exception e)
                 {
                     Log.Fatal(e.Message ?? "");
                 }
             }
+            return false;
         }
 
         private void UpdateRequestResponses(TerminalResponse terminalResponse)

@@ -24,9 +24,10 @@ namespace POSServer.DataStorage
         {
             using var command = new SQLiteCommand(query, connection);
             AddParameters(command, parameters);
-            if (startTransaction) command.Transaction = connection.BeginTransaction();
+            using var transaction = startTransaction ? connection.BeginTransaction() : null;
+            command.Transaction = transaction;
             command.ExecuteNonQuery();
-            if (startTransaction) command.Transaction.Commit();
+            transaction?.Commit();
         }
 
         public List<Dictionary<string, object>> ExecuteQueryReader(string query)

@@ -18,10 +18,13 @@ namespace POSServer
             device = Program.deviceConfig.GetDeviceConfig(device_id);
             if (device == null)
                 throw new ServiceCommandsExceptions(POSCode.Code(POSCode.Status.DeviceNotFound), POSCode.Description(POSCode.Status.DeviceNotFound, "en"));
-            if (!Program.deviceObject.TryGetValue(device_id, out driver) || driver == null)
+            lock (Program.deviceObject)
             {
-                driver = CreateDriver(device);
-                Program.deviceObject[device_id] = driver;
+                if (!Program.deviceObject.TryGetValue(device_id, out driver) || driver == null)
+                {
+                    driver = CreateDriver(device);
+                    Program.deviceObject[device_id] = driver;
+                }
             }
             POSInterface = driver;
         }

@@ -28,7 +28,7 @@ namespace POSServer
             {
                 options.AddDefaultPolicy(builder =>
                 {
-                    builder.WithOrigins($"http://*:{Program.POSConfig.port}").AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod();
+                    builder.WithOrigins($"http://*:{Program.POSConfig.port}").AllowAnyHeader().AllowAnyMethod();
                 });
             });
 

@@ -18,7 +18,9 @@ namespace POSSrv
 
         protected override void OnStarting(string[] args)
         {
+#if DEBUG
             Debugger.Launch();
+#endif
 
             base.OnStarting(args);
         }

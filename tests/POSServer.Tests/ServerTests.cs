@@ -17,6 +17,13 @@ namespace POSServer.Tests
             var (status, body) = await server.Get("/api/test");
             Assert.Equal(200, status);
             Assert.Equal("This is an HTTP GET request", body.GetString());
+
+            // A page of another site is not let read the answer
+            var request = new HttpRequestMessage(HttpMethod.Get, "/api/test");
+            request.Headers.Add("Origin", "http://foreign.example");
+            var response = await server.Http.SendAsync(request);
+            Assert.Equal(200, (int)response.StatusCode);
+            Assert.False(response.Headers.Contains("Access-Control-Allow-Origin"));
         }
 
         [Fact]
@@ -120,6 +127,12 @@ namespace POSServer.Tests
             string answer = await Server.Ask($"ws://127.0.0.1:{server.HttpPort}/api/devices/register",
                 "{\"id\":\"ws-reg-1\",\"name\":\"ws\",\"protocol\":\"VerifonePrintec\",\"properties\":" + Tcp + "}");
             Assert.Equal("ws-reg-1", JsonDocument.Parse(answer).RootElement.GetProperty("id").GetString());
+
+            // A message longer than the receive buffer arrives whole
+            string name = new string('n', 12000);
+            answer = await Server.Ask($"ws://127.0.0.1:{server.HttpPort}/api/devices/register",
+                "{\"id\":\"ws-reg-2\",\"name\":\"" + name + "\",\"protocol\":\"VerifonePrintec\",\"properties\":" + Tcp + "}");
+            Assert.Equal(name, JsonDocument.Parse(answer).RootElement.GetProperty("name").GetString());
             Assert.Equal("127.0.0.1", (await server.Get("/api/devices/ws-reg-1")).body.GetProperty("properties").GetProperty("host").GetString());
 
             string lastResult = await Server.Ask($"ws://127.0.0.1:{server.HttpPort}/api/pos/ws-reg-1/last-result", "{}");

@@ -77,6 +77,12 @@ namespace POSServer.Tests
             Assert.Equal(200, status);
             Assert.True(body.GetProperty("connected").GetBoolean());
             Assert.True((await server.Get("/api/devices/vf")).body.GetProperty("connected").GetBoolean());
+
+            // Connecting a connected device answers its configuration again
+            (status, body) = await server.Post("/api/device/connect/vf");
+            Assert.Equal(200, status);
+            Assert.Equal("vf", body.GetProperty("id").GetString());
+            Assert.True(body.GetProperty("connected").GetBoolean());
         }
 
         [Fact]

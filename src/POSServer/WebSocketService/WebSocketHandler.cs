@@ -79,7 +79,7 @@ namespace POSServer.WebSocketService
           switch (result.MessageType)
           {
             case WebSocketMessageType.Text:
-              string m = Encoding.UTF8.GetString(_buffer, 0, result.Count);
+              string m = Encoding.UTF8.GetString(_buffer);
               OnMessage(_socket, m);
               break;
             case WebSocketMessageType.Close:
@@ -98,10 +98,14 @@ namespace POSServer.WebSocketService
     private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handler)
     {
       byte[] buffer = new byte[BufferSize];
+      var message = new MemoryStream();
       while (socket.State == WebSocketState.Open)
       {
         WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-        handler(result, buffer);
+        message.Write(buffer, 0, result.Count);
+        if (!result.EndOfMessage) continue;
+        handler(result, message.ToArray());
+        message.SetLength(0);
       }
     }
 

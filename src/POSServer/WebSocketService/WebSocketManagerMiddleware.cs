@@ -24,22 +24,29 @@ namespace POSServer.WebSocketService
 
         _connection.OnOpen(socket);
 
-        await Receive(socket, (result, buffer) =>
+        try
         {
-          switch (result.MessageType)
+          await Receive(socket, (result, buffer) =>
           {
-            case WebSocketMessageType.Text:
-              string m = Encoding.UTF8.GetString(buffer, 0, result.Count);
-              _connection.OnMessage(socket, m);
-              break;
-            case WebSocketMessageType.Binary:
-              _connection.OnBinary(socket, buffer);
-              break;
-            case WebSocketMessageType.Close:
-              _connection.OnClose(socket);
-              break;
-          }
-        });
+            switch (result.MessageType)
+            {
+              case WebSocketMessageType.Text:
+                string m = Encoding.UTF8.GetString(buffer);
+                _connection.OnMessage(socket, m);
+                break;
+              case WebSocketMessageType.Binary:
+                _connection.OnBinary(socket, buffer);
+                break;
+              case WebSocketMessageType.Close:
+                _connection.OnClose(socket);
+                break;
+            }
+          });
+        }
+        catch (WebSocketException)
+        {
+          _connection.OnClose(socket);
+        }
       }
       else
       {
@@ -50,11 +57,15 @@ namespace POSServer.WebSocketService
     private async Task Receive(WebSocket socket, Action<WebSocketReceiveResult, byte[]> handler)
     {
       byte[] buffer = new byte[1024];
+      var message = new MemoryStream();
 
       while (socket.State == WebSocketState.Open)
       {
         var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
-        handler(result, buffer);
+        message.Write(buffer, 0, result.Count);
+        if (!result.EndOfMessage) continue;
+        handler(result, message.ToArray());
+        message.SetLength(0);
       }
     }
   }

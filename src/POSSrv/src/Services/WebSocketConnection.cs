@@ -17,9 +17,10 @@ namespace POSServer.WebSocketService
         {
             if (socket.State == WebSocketState.Open)
             {
-                await socket.SendAsync(buffer: new ArraySegment<byte>(array: Encoding.ASCII.GetBytes(message),
+                byte[] bytes = Encoding.UTF8.GetBytes(message);
+                await socket.SendAsync(buffer: new ArraySegment<byte>(array: bytes,
                                                                        offset: 0,
-                                                                       count: message.Length),
+                                                                       count: bytes.Length),
                                        messageType: WebSocketMessageType.Text,
                                        endOfMessage: true,
                                        cancellationToken: CancellationToken.None);
