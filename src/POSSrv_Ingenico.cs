@@ -53,6 +53,7 @@ namespace POSSrv
                 }
                 catch (Exception ex)
                 {
+                    success = false;
                     Console.WriteLine(ex.Message + "\n" + ex.StackTrace);
                 }
             }

@@ -34,7 +34,7 @@ namespace POSServer.POSTerminals
 						Response.success = true;
 						Response.code = POSTerminal.LastErrorCode;
 						Response.result = returned.result;
-						if (!isConfirmEnabled)
+						if (isConfirmEnabled)
 						{
 							Log.Information("Runing command \"Confirm\"");
 							POSTerminal.Confirm();
@@ -55,6 +55,14 @@ namespace POSServer.POSTerminals
 								{
 									Log.Fatal(ex.Message ?? "");
 								}
+							}
+							else
+							{
+								Response.success = false;
+								POSCode.Status statusCode = getStatusCode();
+								Response.code = POSCode.Code(statusCode == Status.None ? Status.ResultCodeIsUnknown : statusCode);
+								Response.error = POSCode.Description(statusCode == Status.None ? Status.ResultCodeIsUnknown : statusCode, "en");
+								Response.msg = Response.error;
 							}
 						}
 					}

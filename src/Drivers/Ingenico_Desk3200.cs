@@ -35,12 +35,13 @@ namespace POSSrv
             }
             else
             {
+                _responseDTO.success = false;
                 if (POSTerminal.LastResult == 1)
                 {
                     return Result.Fail<DeviceDTO>(POSTerminal.LastErrorDescription);   
                 }
             }
-            return Result.Ok();
+            return _responseDTO.success ? Result.Ok() : Result.Fail<DeviceDTO>(POSTerminal.LastErrorDescription);
         }
 
         /*

@@ -32,6 +32,9 @@ namespace POSSrv
             catch (Exception ex)
             {
                 Log.Fatal(ex.Message);
+                result.success = false;
+                result.code = POSCode.Code(POSCode.Status.Exception);
+                result.error = ex.Message;
             }
 
             POSTerminal.CommClose();
@@ -64,6 +67,9 @@ namespace POSSrv
             catch (Exception ex)
             {
                 Log.Fatal(ex.Message);
+                result.success = false;
+                result.code = POSCode.Code(POSCode.Status.Exception);
+                result.error = ex.Message;
             }
 
             POSTerminal.CommClose();

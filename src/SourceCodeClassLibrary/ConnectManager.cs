@@ -41,6 +41,7 @@ namespace POSServer.POSTerminals
         {
             if (client != null)
             {
+                (client as IDisposable)?.Dispose();
                 client = null;
             }
         }

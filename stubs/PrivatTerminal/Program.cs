@@ -68,6 +68,7 @@ namespace PrivatTerminal
                             stream.Write(data, 0, data.Length);
                         }
                     }
+                    Console.WriteLine("closed");
                 }
                 catch (IOException)
                 {

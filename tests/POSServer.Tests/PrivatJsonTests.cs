@@ -42,12 +42,21 @@ namespace POSServer.Tests
         [Fact]
         public async Task Ping_answers_and_a_stopped_terminal_refuses_the_connection()
         {
+            int closed = Closed();
             Assert.Equal(200, (await server.Get("/api/pos/pb/ping")).status);
+            // The ping's connection is closed once the ping is answered
+            for (int i = 0; i < 50 && Closed() == closed; i++) await Task.Delay(100);
+            Assert.True(Closed() > closed);
 
             await server.Register("pb-off", "PrivatJSON", $"{{\"mode\":\"tcp\",\"host\":\"127.0.0.1\",\"port\":{Proc.FreePort()}}}", "PAX_A930");
             var (status, body) = await server.Get("/api/pos/pb-off/ping");
             Assert.Equal(503, status);
             Assert.Equal(9013, body.GetProperty("code").GetInt32());
+        }
+
+        private int Closed()
+        {
+            lock (fixture.Terminal.Output) return fixture.Terminal.Output.ToString().Split('\n').Count(l => l.Trim() == "closed");
         }
 
         [Fact]

@@ -42,6 +42,8 @@ namespace POSServer.Tests
             };
             // The statistics that a purchase sends go to a closed loopback port, not out of the machine.
             info.Environment["HTTPS_PROXY"] = "http://127.0.0.1:9";
+            // The culture of the program's users, whose decimal separator is a comma.
+            info.Environment["LANG"] = "uk_UA.UTF-8";
             process = Process.Start(info);
             process.OutputDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };
             process.ErrorDataReceived += (_, e) => { lock (Output) Output.AppendLine(e.Data); };

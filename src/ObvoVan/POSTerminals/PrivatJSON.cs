@@ -832,7 +832,7 @@ namespace POSServer.POSTerminals
         {
             Log.Information("Start run command \"Purchase\"");
             object? tmp = null;
-            string command = $"{{\"method\":\"Purchase\",\"step\":0,\"params\": {{\"amount\": \"{string.Format("{0:F2}", (value.amount / 100.0))}\",\"discount\": \"\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"facepay\": \"false\"}}}}" + '\0';
+            string command = $"{{\"method\":\"Purchase\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"discount\": \"\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"facepay\": \"false\"}}}}" + '\0';
             if (RunCommand(command))
             {
                 if (Response(ResponseData, out tmp))
@@ -926,9 +926,9 @@ namespace POSServer.POSTerminals
                 value.rrn = value.invoicenum;
             string command = string.IsNullOrWhiteSpace(value.rrn) ?
                 (value.amount > 0 ? 
-                $"{{\"method\":\"WithdrawalPartly\",\"step\":0,\"params\": {{\"amount\": \"{string.Format("{0:F2}", (value.amount / 100.0))}\",\"invoiceNumber\": \"{JsonText(value.invoicenum)}\"}}}}" + '\0' :
+                $"{{\"method\":\"WithdrawalPartly\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"invoiceNumber\": \"{JsonText(value.invoicenum)}\"}}}}" + '\0' :
                 $"{{\"method\":\"Withdrawal\",\"step\":0,\"params\": {{\"invoiceNumber\": \"{JsonText(value.invoicenum)}\"}}}}" + '\0'):
-                $"{{\"method\":\"Refund\",\"step\":0,\"params\": {{\"amount\": \"{string.Format("{0:F2}", (value.amount / 100.0))}\",\"discount\": \"{string.Format("{0:F2}", (value.discount / 100.0))}\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"rrn\": \"{JsonText(value.rrn)}\"}}}}" + '\0';
+                $"{{\"method\":\"Refund\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"discount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.discount / 100.0))}\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"rrn\": \"{JsonText(value.rrn)}\"}}}}" + '\0';
             if (RunCommand(command))
             {
                 if (Response(ResponseData, out tmp))
@@ -1018,7 +1018,7 @@ namespace POSServer.POSTerminals
             object? tmp = null;
             string command = string.IsNullOrWhiteSpace(value.rrn) ?
                 $"{{\"method\":\"Withdrawal\",\"step\":0,\"params\": {{\"invoiceNumber\": \"{JsonText(value.invoicenum)}\"}}}}" + '\0' :
-                $"{{\"method\":\"Refund\",\"step\":0,\"params\": {{\"amount\": \"{string.Format("{0:F2}", (value.amount / 100.0))}\",\"discount\": \"{string.Format("{0:F2}", (value.discount / 100.0))}\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"rrn\": \"{JsonText(value.rrn)}\"}}}}" + '\0';
+                $"{{\"method\":\"Refund\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"discount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.discount / 100.0))}\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"rrn\": \"{JsonText(value.rrn)}\"}}}}" + '\0';
             if (RunCommand(command))
             {
                 if (Response(ResponseData, out tmp))
@@ -1325,10 +1325,16 @@ namespace POSServer.POSTerminals
 
                 data = new byte[10240];
                 string responseData = String.Empty;
-                Int32 bytes = nstream.Read(data, 0, data.Length);
+                MemoryStream response = new MemoryStream();
+                Int32 bytes;
+                do
+                {
+                    bytes = nstream.Read(data, 0, data.Length);
+                    response.Write(data, 0, bytes);
+                } while (bytes > 0 && data[bytes - 1] != 0);
                 object? obj;
-                if (Response(Encoding.UTF8.GetString(data, 0, bytes), out obj))
-                    bankAcquirers = (obj as List<Merchant>)?.ToDictionary(m => int.Parse(m.id), m => m.name);
+                if (Response(Encoding.UTF8.GetString(response.ToArray()), out obj))
+                    bankAcquirers = (obj as List<Merchant>)?.ToDictionary(m => int.Parse(m.id), m => m.name) ?? bankAcquirers;
                 nstream.Close();
                 client.Close();
             }

@@ -29,6 +29,15 @@ namespace POSSrv
                 Log.Information($"Return: {JsonConvert.SerializeObject(resultCommand)}");
                 return resultCommand;
             }
+            // Драйвер терминала не зарегистрирован
+            else if (POSTerminal == null)
+            {
+                resultCommand.success = false;
+                resultCommand.code = Interface.POSCode.Code(Interface.POSCode.Status.DriverNotRegistered);
+                resultCommand.error = Interface.POSCode.Description(Interface.POSCode.Status.DriverNotRegistered, "en");
+                Log.Information($"Return: {JsonConvert.SerializeObject(resultCommand)}");
+                return resultCommand;
+            }
             // Открываем соединение с терминалом
             else
             {

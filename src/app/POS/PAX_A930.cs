@@ -135,11 +135,7 @@ namespace POSSrv
 
                     stream.Write(data, 0, data.Length);
 
-                    data = new byte[1024 * 10];
-
-                    Int32 bytes = stream.Read(data, 0, data.Length);
-
-                    ResponseData = Encoding.UTF8.GetString(data, 0, bytes);
+                    ResponseData = ReadResponse(stream);
 
                 }
                 catch (Exception ex_out)
@@ -153,6 +149,20 @@ namespace POSSrv
             catch (Exception ex) { Log.Fatal(ex, "Unhandled error"); result = false; }
 
             return result;
+        }
+
+        // Reads the terminal's reply up to its closing NUL, whatever the number of segments it comes in.
+        private static string ReadResponse(System.IO.Stream stream)
+        {
+            var response = new System.IO.MemoryStream();
+            var data = new byte[1024 * 10];
+            Int32 bytes;
+            do
+            {
+                bytes = stream.Read(data, 0, data.Length);
+                response.Write(data, 0, bytes);
+            } while (bytes > 0 && data[bytes - 1] != 0);
+            return Encoding.UTF8.GetString(response.ToArray());
         }
 
         private static string EscapeJson(object value)
@@ -337,7 +347,7 @@ namespace POSSrv
 
             object responseDTO = null;
 
-            if (RunCommand(@"{""method"":""Purchase"",""step"":0,""params"": {""amount"": """ + string.Format("{0:F2}", value.amount / 100d) + @""",""discount"": """",""merchantId"": """ + EscapeJson(value.merchant_id) + @""",""facepay"": ""false""}}" + "\0"))
+            if (RunCommand(@"{""method"":""Purchase"",""step"":0,""params"": {""amount"": """ + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100d) + @""",""discount"": """",""merchantId"": """ + EscapeJson(value.merchant_id) + @""",""facepay"": ""false""}}" + "\0"))
             {
                 if (Response(ResponseData, out responseDTO)) { }
             }
@@ -356,7 +366,7 @@ namespace POSSrv
 
             object responseDTO = null;
 
-            string str = string.IsNullOrWhiteSpace(value.rrn) ? (@"{""method"":""Withdrawal"",""step"":0,""params"": {""invoiceNumber"": """ + EscapeJson(value.invoicenum) + @"""}}" + "\0") : (@"{""method"":""Refund"",""step"":0,""params"": {""amount"": """ + string.Format("{0:F2}", value.amount / 100d) + @""",""discount"": """",""merchantId"": """ + EscapeJson(value.merchant_id) + @""",""rrn"": """ + EscapeJson(value.rrn) + @"""}}" + "\0");
+            string str = string.IsNullOrWhiteSpace(value.rrn) ? (@"{""method"":""Withdrawal"",""step"":0,""params"": {""invoiceNumber"": """ + EscapeJson(value.invoicenum) + @"""}}" + "\0") : (@"{""method"":""Refund"",""step"":0,""params"": {""amount"": """ + string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F2}", value.amount / 100d) + @""",""discount"": """",""merchantId"": """ + EscapeJson(value.merchant_id) + @""",""rrn"": """ + EscapeJson(value.rrn) + @"""}}" + "\0");
 
             if (RunCommand(str))
             {
@@ -443,9 +453,7 @@ namespace POSSrv
                 request = new byte[1024 * 10];
 
                 String responseData = String.Empty;
-                Int32 bytes = stream.Read(request, 0, request.Length);
-
-                if (Response(Encoding.UTF8.GetString(request, 0, bytes), out object responseDTO)) result = (responseDTO as Dictionary<int, string>);
+                if (Response(ReadResponse(stream), out object responseDTO)) result = (responseDTO as Dictionary<int, string>) ?? result;
 
                 stream.Close();
                 client.Close();
@@ -475,9 +483,7 @@ namespace POSSrv
                 request = new byte[1024 * 10];
 
                 String responseData = String.Empty;
-                Int32 bytes = stream.Read(request, 0, request.Length);
-
-                if (Response(Encoding.UTF8.GetString(request, 0, bytes), out object responseDTO)) result = (responseDTO as Dictionary<int, string>);
+                if (Response(ReadResponse(stream), out object responseDTO)) result = (responseDTO as Dictionary<int, string>) ?? result;
 
                 stream.Close();
                 client.Close();

@@ -50,7 +50,7 @@ namespace POSServer.POSTerminals
                     {
                         result.result = _ReturnValues.result;
 
-                        if (!isConfirmEnabled)
+                        if (isConfirmEnabled)
                         {
                             Log.Information("Runing command \"Confirm\"");
                             POSTerminal.Confirm();

@@ -24,7 +24,7 @@ namespace POSServer.POSTerminals
         public IngenicoBPOS(DeviceDTO deviceConfig)
         {
             id = deviceConfig.id;
-            isConfirmEnabled = deviceConfig.protocol == ProtocolType.BPOS1_NO_CONFIRM;
+            isConfirmEnabled = deviceConfig.protocol != ProtocolType.BPOS1_NO_CONFIRM;
             switch(deviceConfig.properties)
             {
                 case TCPConnectProperties properties:
