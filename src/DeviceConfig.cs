@@ -1,17 +1,24 @@
-using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
-using Serilog;
+using Newtonsoft.Json;
+using POSServer;
+using System.Text.Json;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Serilog;
 using System.Linq;
 
-namespace POSSrv
+namespace POSServer
 {
     public class DeviceConfig
     {
+        private readonly object lockDevice = new object();
 
         private Dictionary<string, DeviceDTO> POSTerminals = new Dictionary<string, DeviceDTO>();
 
+        public int Count { get { return POSTerminals.Count; } }
+
+        // Сохранения настроек устройства по файлам
         public string fileConfig = string.Empty;
 
         public DeviceConfig()
@@ -24,100 +31,147 @@ namespace POSSrv
             LoadConfig(fname);
         }
 
-
-
         public bool LoadConfig(string fname)
         {
             bool result = false;
-            if (System.IO.File.Exists(fname))
-                using (System.IO.StreamReader file = new System.IO.StreamReader(fname))
+
+            if (File.Exists(fname))
+            {
+                using (StreamReader r = new StreamReader(fname))
                 {
+                    // Read configuration
                     try
                     {
-                        List<DeviceDTO> conf = Newtonsoft.Json.JsonConvert.DeserializeObject<List<DeviceDTO>>(file.ReadToEnd());
-                        foreach (DeviceDTO device in conf)
+                        var POSTerms = JsonConvert.DeserializeObject<List<DeviceDTO>>(r.ReadToEnd());
+
+                        foreach (var i in POSTerms)
                         {
-                            Add(device.id, device);
-                            Program.devices.Add(device.id, new Device(device));
+                            if (i != null)
+                            {
+                                if (i.model == DeviceModel.Ingenico_Desk_3200)
+                                {
+                                    i.model = DeviceModel.Ingenico_All;
+                                }
+
+                                if (i.protocol == ProtocolType.none)
+                                {
+                                    i.protocol = POSServer.POSTerminals.Terminals.GetProtocolType(i.model);
+                                }
+                            }
+
+                            Add(i.id, i);
+                            Program.devices.Add(i.id, new POSServer.Device(i));
                         }
+                        Serilog.Log.Information("Load devices > " + JsonConvert.SerializeObject(Program.devices));
+
                         result = true;
+
                     }
-                    catch (Exception e)
+                    catch (Exception ex)
                     {
-                        Log.Fatal(e, "Unhandled error");
+                        Log.Fatal(ex, "Unhandled error");
                     }
-                };      
-            
+                }
+            }
+
             return result;
+
         }
-
-
-
 
         public bool SaveConfig()
         {
-            if (string.IsNullOrEmpty(fileConfig)) return false;
+            if (String.IsNullOrEmpty(fileConfig)) return false;
 
             try
             {
-                if (!System.IO.File.Exists(fileConfig))
+
+                if (!File.Exists(fileConfig))
                 {
-                    string dir = System.IO.Path.GetDirectoryName(fileConfig);
-                    if (!string.IsNullOrEmpty(dir) && !System.IO.Directory.Exists(dir))
-                        System.IO.Directory.CreateDirectory(dir);
+                    // Determine whether a path is a directory or a file
+                    var dir_config = System.IO.Path.GetDirectoryName(fileConfig);
+                    if (!String.IsNullOrEmpty(dir_config) && !Directory.Exists(dir_config))
+                        Directory.CreateDirectory(dir_config);
                 }
 
-                var lang = new List<DeviceDTO>();
-                foreach (var conf in POSTerminals)
+                var _POSTerminals = new List<DeviceDTO>();
+
+                foreach (var pos in this.POSTerminals)
                 {
-                    lang.Add(conf.Value);
+                    pos.Value.connected = false;
+                    _POSTerminals.Add(pos.Value);
                 }
 
-                string json = JsonConvert.SerializeObject(lang, Formatting.None, new JsonSerializerSettings { Converters = new List<JsonConverter> { new StringEnumConverter() } });
-
-                using (System.IO.StreamWriter file = new System.IO.StreamWriter(fileConfig))
+                var JSON = JsonConvert.SerializeObject(_POSTerminals, Formatting.None, new JsonSerializerSettings
                 {
-                    file.WriteLine(json);
-                    file.Flush();
-                    file.Close();
+                    Converters = new List<JsonConverter> { new StringEnumConverter() }
+                });
+                using (StreamWriter outputFile = new StreamWriter(fileConfig))
+                {
+                    outputFile.WriteLine(JSON); // Write the file.
+                    outputFile.Flush();
+                    outputFile.Close();
                 }
             }
-            catch (Exception e)
+            catch (Exception ex)
             {
-                Log.Fatal(e, "Unhandled error");
+                Log.Fatal(ex, "Unhandled error");
                 return false;
             }
-
             return true;
         }
 
+        // Добавления POS для обслуживания
         public string RegisterDevice(DeviceDTO device)
         {
-
-            if (string.IsNullOrWhiteSpace(device.id))
+            if (String.IsNullOrWhiteSpace(device.id))
             {
-                Guid NewGuid = Guid.NewGuid();
-                device.id = NewGuid.ToString();
+                Guid newId = Guid.NewGuid();
+                device.id = newId.ToString();
             }
 
             Add(device.id, device);
+            if (!Program.devices.ContainsKey(device.id)) Program.devices.Add(device.id, new Device(device));
             return device.id;
         }
 
-
         public void Add(string device_id, DeviceDTO config)
         {
-            if (POSTerminals.ContainsKey(device_id)){
+            if (POSTerminals.ContainsKey(device_id))
+            {
                 POSTerminals[device_id] = config;
-            }else{
+            }
+            else
+            {
                 POSTerminals.Add(device_id, config);
             }
         }
 
+        public bool Delete(string device_id)
+        {
+            bool result = true;
+            lock (POSTerminals)
+            {
+                try
+                {
+                    if (POSTerminals.ContainsKey(device_id))
+                    {
+                        POSTerminals.Remove(device_id);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    result = false;
+                    Log.Fatal(ex, "Unhandled error");
+                }
+            }
+            return result;
+        }
+
         public DeviceDTO GetDeviceConfig(string device_id)
         {
-            POSTerminals.TryGetValue(device_id, out DeviceDTO device);
-            return device;
+            DeviceDTO deviceConfig;
+            POSTerminals.TryGetValue(device_id, out deviceConfig);
+            return deviceConfig;
         }
 
         public bool SetDeviceConfig(DeviceDTO config)
@@ -126,22 +180,21 @@ namespace POSSrv
             {
                 POSTerminals[config.id] = config;
             }
-            else
-            {
-                return false;
-            }
+            else return false;
             return true;
         }
 
         public DeviceDTO[] POSTerminalsInfo()
         {
-            var retVal = new DeviceDTO[] { };
-            var list = retVal.ToList();
-            foreach (var conf in POSTerminals)
+
+            DeviceDTO[] devices = new DeviceDTO[0];
+            var res = devices.ToList();
+
+            foreach (KeyValuePair<string, DeviceDTO> kvp in POSTerminals)
             {
-                list.Add(conf.Value);
+                res.Add(kvp.Value);
             }
-            return list.ToArray();
+            return res.ToArray();
         }
 
     }

@@ -2,7 +2,7 @@ using POSSrv.Model;
 
 namespace POSSrv.Interface
 {
-    public interface IPOSInterface
+    public partial interface IPOSInterface
     {
         public BaseResponseDTO Settlement(string merchant_id = "");
         public BaseResponseDTO PrintLastSettleCopy(string merchant_id = "");

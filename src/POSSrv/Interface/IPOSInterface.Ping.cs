@@ -1,0 +1,13 @@
+using POSSrv.Interface;
+
+
+namespace POSSrv.Interface
+{
+    public partial interface IPOSInterface
+    {
+
+        public Result Ping();
+
+
+    }
+}
