@@ -278,19 +278,19 @@ namespace POSServer.WebSocketService
       try
       {
         var result = POSWebService.GetDeviceData(data);
-        if (result is Result<POSPackageSrv.DeviceDTO[]> rs_pos_info)
+        if (result is Result<DeviceDTO[]> rs_pos_info)
         {
           SendAsync(_socket, JsonConvert.SerializeObject(rs_pos_info._data));
         }
-        else if (result is Result<POSPackageSrv.HTTPValidationError> rs_busy_terminal)
+        else if (result is Result<HTTPValidationError> rs_busy_terminal)
         {
           SendAsync(_socket, JsonConvert.SerializeObject(rs_busy_terminal._data));
         }
-        else if (result is Result<POSPackageSrv.ValidationError> rs_busy_terminal2)
+        else if (result is Result<ValidationError> rs_busy_terminal2)
         {
           SendAsync(_socket, JsonConvert.SerializeObject(rs_busy_terminal2._data));
         }
-        else if (result is Result<POSPackageSrv.ErrorResponse> rs_busy_terminal3)
+        else if (result is Result<ErrorResponse> rs_busy_terminal3)
         {
           SendAsync(_socket, JsonConvert.SerializeObject(rs_busy_terminal3._data));
         }
@@ -328,10 +328,10 @@ namespace POSServer.WebSocketService
         var json = JsonConvert.DeserializeObject(data);
 
         var result = POSWebService.RegisterDevice(data);
-        if (result is Result<POSPackageSrv.DeviceDTO> rs) SendAsync(_socket, JsonConvert.SerializeObject(rs._data));
-        else if (result is Result<POSPackageSrv.HTTPValidationError> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
-        else if (result is Result<POSPackageSrv.ValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
-        else if (result is Result<POSPackageSrv.ErrorResponse> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
+        if (result is Result<DeviceDTO> rs) SendAsync(_socket, JsonConvert.SerializeObject(rs._data));
+        else if (result is Result<HTTPValidationError> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
+        else if (result is Result<ValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
+        else if (result is Result<ErrorResponse> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
         else
         {
           var error = new ErrorResponse
@@ -364,10 +364,10 @@ namespace POSServer.WebSocketService
       try
       {
         var result = POSWebService.SaveConfig();
-        if (result is Result<POSPackageSrv.BaseResponseDTO> rs) SendAsync(_socket, JsonConvert.SerializeObject(rs._data));
-        else if (result is Result<POSPackageSrv.HTTPValidationError> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
-        else if (result is Result<POSPackageSrv.ValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
-        else if (result is Result<POSPackageSrv.ErrorResponse> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
+        if (result is Result<BaseResponseDTO> rs) SendAsync(_socket, JsonConvert.SerializeObject(rs._data));
+        else if (result is Result<HTTPValidationError> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
+        else if (result is Result<ValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
+        else if (result is Result<ErrorResponse> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
         else
         {
           var error = new ErrorResponse
@@ -405,10 +405,10 @@ namespace POSServer.WebSocketService
 
 
         var rs = ServiceCommand.Purchase(device_id, j);
-        if (rs is Result<POSPackageSrv.BaseResponseDTO> rs1) result = JsonConvert.SerializeObject(rs1._data);
-        else if (rs is Result<POSPackageSrv.HTTPValidationError> rs2) result = JsonConvert.SerializeObject(rs2._data);
-        else if (rs is Result<POSPackageSrv.ValidationError> rs3) result = JsonConvert.SerializeObject(rs3._data);
-        else if (rs is Result<POSPackageSrv.ErrorResponse> rs4) result = JsonConvert.SerializeObject(rs4._data);
+        if (rs is Result<BaseResponseDTO> rs1) result = JsonConvert.SerializeObject(rs1._data);
+        else if (rs is Result<HTTPValidationError> rs2) result = JsonConvert.SerializeObject(rs2._data);
+        else if (rs is Result<ValidationError> rs3) result = JsonConvert.SerializeObject(rs3._data);
+        else if (rs is Result<ErrorResponse> rs4) result = JsonConvert.SerializeObject(rs4._data);
         else
         {
           var error = new ErrorResponse
@@ -445,10 +445,10 @@ namespace POSServer.WebSocketService
         var j = JsonConvert.DeserializeObject<PerformVoidDTO>(data);
 
         var rs = ServiceCommand.Cancel(device_id, j);
-        if (rs is Result<POSPackageSrv.BaseResponseDTO> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
-        else if (rs is Result<POSPackageSrv.HTTPValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
-        else if (rs is Result<POSPackageSrv.ValidationError> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
-        else if (rs is Result<POSPackageSrv.ErrorResponse> rs4) SendAsync(_socket, JsonConvert.SerializeObject(rs4._data));
+        if (rs is Result<BaseResponseDTO> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
+        else if (rs is Result<HTTPValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
+        else if (rs is Result<ValidationError> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
+        else if (rs is Result<ErrorResponse> rs4) SendAsync(_socket, JsonConvert.SerializeObject(rs4._data));
         else
         {
           var error = new ErrorResponse
@@ -483,10 +483,10 @@ namespace POSServer.WebSocketService
         Console.WriteLine("Get last result terminal");
 
         var rs = ServiceCommand.LastResultOperation(device_id);
-        if (rs is Result<POSPackageSrv.BaseResponseDTO> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
-        else if (rs is Result<POSPackageSrv.HTTPValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
-        else if (rs is Result<POSPackageSrv.ValidationError> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
-        else if (rs is Result<POSPackageSrv.ErrorResponse> rs4) SendAsync(_socket, JsonConvert.SerializeObject(rs4._data));
+        if (rs is Result<BaseResponseDTO> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
+        else if (rs is Result<HTTPValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
+        else if (rs is Result<ValidationError> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
+        else if (rs is Result<ErrorResponse> rs4) SendAsync(_socket, JsonConvert.SerializeObject(rs4._data));
         else
         {
           var error = new ErrorResponse
