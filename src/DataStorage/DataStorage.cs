@@ -17,7 +17,7 @@ namespace POSServer.DataStorage
         {
             try
             {
-                connectionString = "Data Source=" + Path.Combine((string)Program.Consts[defConsts.pathDB],"response.db") + ";Version=3;";
+                connectionString = "Data Source=" + Path.Combine(Program.Consts[defConsts.pathDB],"response.db") + ";Version=3;";
                 InitializeStorage();
             }
             catch (Exception e)
@@ -291,11 +291,11 @@ namespace POSServer.DataStorage
                         var json = GetData(value.ToString());
                         try
                         {
-                            result = JsonConvert.DeserializeObject<Result<BaseResponseDTO>>(json) as Result;
+                            result = JsonConvert.DeserializeObject<Result<BaseResponseDTO>>(json);
                         }
                         catch
                         {
-                            result = JsonConvert.DeserializeObject<Result<ErrorResponse>>(json) as Result;
+                            result = JsonConvert.DeserializeObject<Result<ErrorResponse>>(json);
                         }
                     }
                 }
@@ -395,7 +395,7 @@ namespace POSServer.DataStorage
                         var json = GetData(value.ToString());
                         try
                         {
-                            result = JsonConvert.DeserializeObject<Result<BaseResponseDTO>>(json) as Result;
+                            result = JsonConvert.DeserializeObject<Result<BaseResponseDTO>>(json);
                             if (record.TryGetValue("Id_Request", out object? valueIdRequest))
                             {
                                 (result as Result<BaseResponseDTO>)._data.id = valueIdRequest.ToString();
@@ -403,7 +403,7 @@ namespace POSServer.DataStorage
                         }
                         catch
                         {
-                            result = JsonConvert.DeserializeObject<Result<ErrorResponse>>(json) as Result;
+                            result = JsonConvert.DeserializeObject<Result<ErrorResponse>>(json);
                         }
                     }
                 }

@@ -24,7 +24,7 @@ namespace POSServer.POSTerminals
             if (value == null)
             {
                 result.success = false;
-                result.code = (int)POSCode.Code(POSCode.Status.ValueIsNullOrEmpty);
+                result.code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty);
                 result.error = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty, "en");
                 Log.Information("Return: " + JsonConvert.SerializeObject(result));
                 return result;
@@ -82,14 +82,14 @@ namespace POSServer.POSTerminals
                                 var statusCode = getStatusCode();
                                 if (statusCode == POSCode.Status.None)
                                 {
-                                    result.code = (int)POSCode.Code(Status.ResultCodeIsUnknown);
+                                    result.code = POSCode.Code(Status.ResultCodeIsUnknown);
                                     result.error = ((int)POSTerminal.LastErrorCode == 4 ? $"ResponseCode={POSTerminal.ResponseCode}" : $"ErrorCode={POSTerminal.LastErrorCode}") +
                                         " " +
                                         (string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) == false ? $": {POSTerminal.LastErrorDescription}" : ": Unknown error");
                                 }
                                 else
                                 {
-                                    result.code = (int)POSCode.Code(statusCode);
+                                    result.code = POSCode.Code(statusCode);
                                     result.error = POSCode.Description(statusCode, "en");
                                     if (string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) == false)
                                         result.error += $". {POSTerminal.LastErrorDescription}";
@@ -109,14 +109,14 @@ namespace POSServer.POSTerminals
                         var statusCode = getStatusCode();
                         if (statusCode == POSCode.Status.None)
                         {
-                            result.code = (int)POSCode.Code(Status.ResultCodeIsUnknown);
+                            result.code = POSCode.Code(Status.ResultCodeIsUnknown);
                             result.error = ((int)POSTerminal.LastErrorCode == 4 ? $"ResponseCode={POSTerminal.ResponseCode}" : $"ErrorCode={POSTerminal.LastErrorCode}") +
                                 " " +
                                 (string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) == false ? $": {POSTerminal.LastErrorDescription}" : ": Unknown error");
                         }
                         else
                         {
-                            result.code = (int)POSCode.Code(statusCode);
+                            result.code = POSCode.Code(statusCode);
                             result.error = POSCode.Description(statusCode, "en");
                             if (string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) == false)
                                 result.error += $". {POSTerminal.LastErrorDescription}";
@@ -132,7 +132,7 @@ namespace POSServer.POSTerminals
                 {
                     string msg = ex.Message + "; value : " + JsonConvert.SerializeObject(value);
                     result.success = false;
-                    result.code = (int)POSCode.Code(Status.Exception);
+                    result.code = POSCode.Code(Status.Exception);
                     result.error = POSCode.Description(Status.Exception, "en") + " => " + ex.Message;
                     result.msg = msg;
                 }
@@ -147,7 +147,7 @@ namespace POSServer.POSTerminals
             var _statusCode = getStatusCode();
             if (_statusCode == POSCode.Status.None)
             {
-                result.code = (int)POSCode.Code(Status.ResultCodeIsUnknown);
+                result.code = POSCode.Code(Status.ResultCodeIsUnknown);
                 result.error = ((int)POSTerminal.LastErrorCode == 4 ? $"ResponseCode={POSTerminal.ResponseCode}" : $"ErrorCode={POSTerminal.LastErrorCode}") +
                     " " +
                     (string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) == false ? $": {POSTerminal.LastErrorDescription}" : ": Unknown error");
@@ -157,7 +157,7 @@ namespace POSServer.POSTerminals
                 if (config.mode.ToLower().Equals("commopentcp"))
                     _statusCode = POSCode.Status.HostNotFound;
 
-                result.code = (int)POSCode.Code(_statusCode);
+                result.code = POSCode.Code(_statusCode);
                 result.error = POSCode.Description(_statusCode, "en");
                 if (string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) == false)
                     result.error += $". {POSTerminal.LastErrorDescription}";

@@ -88,7 +88,7 @@ namespace POSServer.POSTerminals
                 if(result)
                 {
                     POSTerminal.SetErrorLang((byte)1);
-                    POSTerminal.useLogging((byte)1,Path.Combine((string)Program.Consts[defConsts.pathLogs],"ingenico_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".log"));
+                    POSTerminal.useLogging((byte)1,Path.Combine(Program.Consts[defConsts.pathLogs],"ingenico_"+DateTime.Now.ToString("yyyyMMdd_HHmmss")+".log"));
                 }
             }
             catch(Exception ex)
@@ -185,7 +185,7 @@ namespace POSServer.POSTerminals
                 }
                 else
                 {
-                    result = LastResult==0 ? true : false;
+                    result = LastResult==0;
                     inWait=false;
                     Log.Information(string.Format("result={0}, LastResult={1}, LastStatMsgCode={2}, LastStatMsgDescription={3}", result, LastResult, LastStatMsgCode, POSTerminal.LastStatMsgDescription));
                 }

@@ -206,7 +206,7 @@ namespace POSServer.POSTerminals
         {
             Serilog.Log.Information("Start run command \"Purchase\"");
 
-            return (BaseResponseDTO)null;
+            return null;
         }
 
         public virtual BaseResponseDTO Refund(PerformVoidDTO value)
@@ -215,7 +215,7 @@ namespace POSServer.POSTerminals
 
             BaseResponseDTO response = new BaseResponseDTO();
             response.result = new ResponseDTO();
-               return (BaseResponseDTO)null;
+               return null;
         }
 
         public virtual BaseResponseDTO Void(PerformVoidDTO value)
@@ -224,41 +224,41 @@ namespace POSServer.POSTerminals
 
             BaseResponseDTO response = new BaseResponseDTO();
             response.result = new ResponseDTO();
-               return (BaseResponseDTO)null;
+               return null;
         }
 
         public virtual BaseResponseDTO GetBatchTotals(String merchant_id = "")
         {
             Serilog.Log.Information("Start run command \"GetBatchTotals(" + merchant_id + ")\"");
 
-            return (BaseResponseDTO)null;
+            return null;
         }
         public virtual BaseResponseDTO PrintBatchTotals(String merchant_id = "")
         {
             Serilog.Log.Information("Start run command \"PrintBatchTotals(" + merchant_id + ")\"");
 
-            return (BaseResponseDTO)null;
+            return null;
         }
 
         public virtual BaseResponseDTO PrintBatchJournal(String merchant_id = "")
         {
             Serilog.Log.Information("Start run command \"PrintBatchJournal(" + merchant_id + ")\"");
 
-            return (BaseResponseDTO)null;
+            return null;
         }
 
         public virtual BaseResponseDTO Settlement(String merchant_id = "")
         {
             Serilog.Log.Information("Start run command \"Settlement(" + merchant_id + ")\"");
 
-            return (BaseResponseDTO)null;
+            return null;
         }
 
         public virtual BaseResponseDTO PrintLastSettleCopy(String merchant_id = "")
         {
             Serilog.Log.Information("Start run command \"PrintLastSettleCopy(" + merchant_id + ")\"");
 
-            return (BaseResponseDTO)null;
+            return null;
         }
 
         public virtual Result BreakCurrentCommand()

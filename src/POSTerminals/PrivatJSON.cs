@@ -56,7 +56,7 @@ namespace POSServer.POSTerminals
                     config.serialPort = prop.port;
                     config.baudrate = prop.baudrate;
                     runPingBeforeCommand = deviceConfig.model == DeviceModel.PAX_S800 || deviceConfig.model == DeviceModel.PAX_A930
-                        || deviceConfig.model == DeviceModel.Verifone_V520 ? true : false;
+                        || deviceConfig.model == DeviceModel.Verifone_V520;
                     if (deviceConfig.model == DeviceModel.PAX_S800 || deviceConfig.model == DeviceModel.Verifone_All
 						|| deviceConfig.model == DeviceModel.Verifone_V520
 						|| deviceConfig.model == DeviceModel.Verifone_V675) waitTimeNextCommand = 3000;
@@ -115,7 +115,7 @@ namespace POSServer.POSTerminals
             {
                 if (config.mode.Equals("commopentcp")) // Если мы используем TCP
                 {
-                    using TcpClient client = new TcpClient(config.ip.ToString(), (int)config.portIP);
+                    using TcpClient client = new TcpClient(config.ip, (int)config.portIP);
                     using NetworkStream nstream = client.GetStream();
                     try
                     {
@@ -848,7 +848,7 @@ namespace POSServer.POSTerminals
                             {
                                 if (dic.ContainsKey("msgType"))
                                 {
-                                    switch (((Dictionary<string, object>)tmp)["msgType"].ToString())
+                                    switch (dic["msgType"].ToString())
                                     {
                                         case "DeviceBusy":
                                             code = POSCode.Code(POSCode.Status.DeviceBusy);
@@ -944,7 +944,7 @@ namespace POSServer.POSTerminals
                             {
                                 if (dic.ContainsKey("msgType"))
                                 {
-                                    switch (((Dictionary<string, object>)tmp)["msgType"].ToString())
+                                    switch (dic["msgType"].ToString())
                                     {
                                         case "DeviceBusy":
                                             code = POSCode.Code(POSCode.Status.DeviceBusy);
@@ -1247,7 +1247,7 @@ namespace POSServer.POSTerminals
                             {
                                 if (dic.ContainsKey("msgType"))
                                 {
-                                    switch (((Dictionary<string, object>)obj)["msgType"].ToString())
+                                    switch (dic["msgType"].ToString())
                                     {
                                         case "DeviceBusy":
                                             code = POSCode.Code(POSCode.Status.DeviceBusy);
@@ -1312,7 +1312,7 @@ namespace POSServer.POSTerminals
             try
             {
                 byte[] data = Encoding.ASCII.GetBytes("{\"method\":\"ServiceMessage\",\"step\":0,\"params\": {\"msgType\": \"getMerchantList\"}}\0");
-                TcpClient client = new TcpClient(config.ip.ToString(), (int)config.portIP);
+                TcpClient client = new TcpClient(config.ip, (int)config.portIP);
                 NetworkStream nstream = client.GetStream();
                 nstream.Write(data, 0, data.Length);
 

@@ -21,7 +21,7 @@ namespace POSServer.POSTerminals
         private bool _NeedReconnect = true;
         public bool connected { get; set; } = false;
         private bool breakCurrentCommand { get; set; } = false;
-        private string TerminalLog = Path.Combine((string)(Program.Consts[defConsts.pathLogs]), $"printec_{DateTime.Now.ToString("yyyyMMdd_HHmmss")}.log");
+        private string TerminalLog = Path.Combine(Program.Consts[defConsts.pathLogs], $"printec_{DateTime.Now.ToString("yyyyMMdd_HHmmss")}.log");
 
         private POSDriver _driver;
 
