@@ -36,7 +36,7 @@ namespace POSServer
                     }
                 }
 
-                if (deviceDTO.properties == null || deviceDTO.properties == null)
+                if (deviceDTO.properties == null)
                 {
                     deviceDTO.properties = deviceConfig;
                 }

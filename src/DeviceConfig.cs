@@ -187,8 +187,7 @@ namespace POSServer
         public DeviceDTO[] POSTerminalsInfo()
         {
 
-            DeviceDTO[] devices = new DeviceDTO[0];
-            var res = devices.ToList();
+            var res = new List<DeviceDTO>();
 
             foreach (KeyValuePair<string, DeviceDTO> kvp in POSTerminals)
             {

@@ -98,7 +98,7 @@ namespace POSServer
                                             List<string> commands = new List<string> { "devices/{device_id}", "pos/{device_id}/ping", "pos/{device_id}/purchase" };
                                             foreach (var cmd in commands)
                                             {
-                                                Program.socketServer.AddWebSocketService<POSServer.POSWebService>($"{"/api"}/{cmd.Replace("{device_id}", devRes._data.id)}");
+                                                Program.socketServer.AddWebSocketService<POSServer.POSWebService>($"/api/{cmd.Replace("{device_id}", devRes._data.id)}");
                                             }
                                             Send(JsonConvert.SerializeObject(devRes._data));
                                             break;

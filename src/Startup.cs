@@ -69,7 +69,7 @@ namespace POSServer
             app.UseWebSockets(new WebSocketOptions()
             {
                 KeepAliveInterval = TimeSpan.FromSeconds(60),
-                ReceiveBufferSize = 10 * 1024
+                ReceiveBufferSize = WebSocketService.WebSocketHandler.BufferSize
             });
             app.UseSwagger();
             app.UseSwaggerUI(c =>

@@ -231,11 +231,6 @@ namespace POSServer.Controllers
                 _validationError.type = "POS terminal";
                 return NotFound(_validationError);
             }
-            string jsonRes = Newtonsoft.Json.JsonConvert.SerializeObject(device, Newtonsoft.Json.Formatting.None,
-                                           new Newtonsoft.Json.JsonSerializerSettings
-                                           {
-                                               Converters = new List<Newtonsoft.Json.JsonConverter> { new Newtonsoft.Json.Converters.StringEnumConverter() }
-                                           });
             return Ok(device);
         }
 

@@ -200,7 +200,7 @@ namespace POSServer.DataStorage
                 {
                     using (var dbManager = new DatabaseManager(connectionString))
                     {
-                        var values = dbManager.ExecuteQueryReader("" +
+                        var values = dbManager.ExecuteQueryReader(
                                                                   "SELECT *\r\n                                                            FROM Responses" +
                                                                   "\r\n                                                            WHERE Responses.Id_Request = @id_request" +
                                                                   "\r\n                                                                  AND Responses.Id_Terminal = @id_terminal", parameters);
@@ -270,7 +270,7 @@ namespace POSServer.DataStorage
                             { "@id_request", id_request },
                             { "@id_terminal", id_terminal }
                         };
-                        records = dbManager.ExecuteQueryReader("" +
+                        records = dbManager.ExecuteQueryReader(
                                                                "SELECT *\r\n                                                              FROM Responses" +
                                                                "\r\n                                                              WHERE Responses.Id_Request = @id_request" +
                                                                "\r\n                                                                 AND Responses.Id_Terminal = @id_terminal", parameters);
@@ -323,7 +323,7 @@ namespace POSServer.DataStorage
                             { "@id_request", id_request },
                             { "@id_terminal", id_terminal }
                         };
-                        records = dbManager.ExecuteQueryReader("" +
+                        records = dbManager.ExecuteQueryReader(
                                                                @"SELECT *
                                                               FROM Responses
                                                               INNER JOIN Batch
@@ -371,7 +371,7 @@ namespace POSServer.DataStorage
                         {
                             { "@id_terminal", id_terminal }
                         };
-                        records = dbManager.ExecuteQueryReader("" +
+                        records = dbManager.ExecuteQueryReader(
                                                                "SELECT *\r\n" +
                                                                "                                                              FROM Responses" +
                                                                "\r\n                                                              WHERE Responses.Id_Terminal = @id_terminal" +

@@ -69,7 +69,7 @@ namespace POSServer.DataStorage
         public List<TerminalResponse> GetRequestsByCondition(string condition, IDictionary<string, object>? parameters)
         {
             var records = new List<TerminalResponse>();
-            var query = "" +
+            var query =
                         "SELECT * FROM Responses WHERE " + condition + ";";
             using var command = new SQLiteCommand(query, connection);
             AddParameters(command, parameters);
@@ -100,7 +100,7 @@ namespace POSServer.DataStorage
         public List<TerminalTransaction> GetTransactionsByCondition(string condition)
         {
             var records = new List<TerminalTransaction>();
-            var query = "" +
+            var query =
                         "SELECT * FROM Batch WHERE " + condition + ";";
             using var command = new SQLiteCommand(query, connection);
             using var reader = command.ExecuteReader();

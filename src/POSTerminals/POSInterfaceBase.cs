@@ -33,8 +33,7 @@ namespace POSServer.POSTerminals
             }
             set
             {
-                object v = value;
-                if (v is uint t)
+                if (value is uint t)
                 {
                     isPortStringValue = false;
                     uintSerialPort = t;
@@ -213,18 +212,14 @@ namespace POSServer.POSTerminals
         {
             Serilog.Log.Information("Start run command \"Refund\"");
 
-            BaseResponseDTO response = new BaseResponseDTO();
-            response.result = new ResponseDTO();
-               return null;
+            return null;
         }
 
         public virtual BaseResponseDTO Void(PerformVoidDTO value)
         {
             Serilog.Log.Information("Start run command \"Void\"");
 
-            BaseResponseDTO response = new BaseResponseDTO();
-            response.result = new ResponseDTO();
-               return null;
+            return null;
         }
 
         public virtual BaseResponseDTO GetBatchTotals(String merchant_id = "")

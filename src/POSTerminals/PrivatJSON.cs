@@ -919,8 +919,6 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO Refund(PerformVoidDTO value)
         {
             Log.Information("Start run command \"Refund\"");
-            BaseResponseDTO bDTO = new BaseResponseDTO();
-            bDTO.result = new ResponseDTO();
             object? tmp = null;
             if (value.invoicenum.Length == 12 && string.IsNullOrWhiteSpace(value.rrn))
                 value.rrn = value.invoicenum;
@@ -1013,8 +1011,6 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO Void(PerformVoidDTO value)
         {
             Log.Information("Start run command \"Void\"");
-            BaseResponseDTO bDTO = new BaseResponseDTO();
-            bDTO.result = new ResponseDTO();
             object? tmp = null;
             string command = string.IsNullOrWhiteSpace(value.rrn) ?
                 $"{{\"method\":\"Withdrawal\",\"step\":0,\"params\": {{\"invoiceNumber\": \"{JsonText(value.invoicenum)}\"}}}}" + '\0' :

@@ -254,7 +254,7 @@ namespace POSServer.POSTerminals
                     res.error = $"{POSCode.Description(POSCode.Status.CommandExecutionError, "en")}" + " => " + ex.Message;
                 }
             }
-            if (res.result != null && res.result.txn_type == 0) res.result.txn_type = 1;
+            if (res.result != null && res.result.txn_type == 0) res.result.txn_type = (byte)TransactionType.purchase;
 
             return res;
         }
@@ -307,7 +307,7 @@ namespace POSServer.POSTerminals
                     res.error = $"{POSCode.Description(POSCode.Status.CommandExecutionError, "en")}" + " => " + ex.Message;
                 }
             }
-            if (res.result != null && res.result.txn_type == 0) res.result.txn_type = 2;
+            if (res.result != null && res.result.txn_type == 0) res.result.txn_type = (byte)TransactionType.refund;
 
             return res;
         }
@@ -321,7 +321,7 @@ namespace POSServer.POSTerminals
 
                 
             }
-            if (res.result != null && res.result.txn_type == 0) res.result.txn_type = 3;
+            if (res.result != null && res.result.txn_type == 0) res.result.txn_type = (byte)TransactionType.@void;
 
             return res;
         }

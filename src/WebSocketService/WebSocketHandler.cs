@@ -47,7 +47,7 @@ namespace POSServer.WebSocketService
           {
             await socket.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None);
             Console.WriteLine("Return : " + message);
-            Console.WriteLine("HEX : " + BitConverter.ToString(mess.Take(mess.Length).ToArray()));
+            Console.WriteLine("HEX : " + BitConverter.ToString(mess));
             sendAnswer = false;
           }
           catch (Exception ex)
@@ -68,8 +68,6 @@ namespace POSServer.WebSocketService
     /// <returns></returns>
     private async Task Run()
     {
-      byte[] buffer = new byte[BufferSize];
-      var seg = new ArraySegment<byte>(buffer);
       OnOpen(_socket);
 
       try
