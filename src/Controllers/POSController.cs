@@ -718,8 +718,8 @@ namespace POSServer.Controllers
             Result res;
             try
             {
-                PerformPurchaseDTO jsonPurchaseDTO200 = System.Text.Json.JsonSerializer.Deserialize<PerformPurchaseDTO>(jsonPurchase);
-                res = ServiceCommand.Purchase(device_id, jsonPurchaseDTO200);
+                PerformPurchaseDTO purchaseDTO = System.Text.Json.JsonSerializer.Deserialize<PerformPurchaseDTO>(jsonPurchase);
+                res = ServiceCommand.Purchase(device_id, purchaseDTO);
             }
             catch (ArgumentNullException ex)
             {

@@ -282,13 +282,13 @@ namespace POSServer.POSTerminals
             {
                 foreach (var parameter in parameters.values)
                 {
-                    isSetParameter = _posDriver.posApi.posSet(parameter.action.ToString(), parameter.value);
+                    isSetParameter = _posDriver.posApi.posSet(parameter.name, parameter.value);
 
                     if (!isSetParameter)
                     {
-                        Log.Information($"Can't set provided parameters {parameter.action} -> {parameter.value}.");
+                        Log.Information($"Can't set provided parameters {parameter.name} -> {parameter.value}.");
 
-                        result = Result.Fail<ErrorResponse>(new ErrorResponse {success=false,code = POSCode.Code(POSCode.Status.ArgumentError), error = $"{POSCode.Description(POSCode.Status.ArgumentError, "en")} => {parameter.action} = {parameter.value}"});
+                        result = Result.Fail<ErrorResponse>(new ErrorResponse {success=false,code = POSCode.Code(POSCode.Status.ArgumentError), error = $"{POSCode.Description(POSCode.Status.ArgumentError, "en")} => {parameter.name} = {parameter.value}"});
 
                         break;
                     }
@@ -567,7 +567,7 @@ namespace POSServer.POSTerminals
 
     public class Parameter
     {
-        public string action { get; set; } = string.Empty;
+        public string name { get; set; } = string.Empty;
 
         public string value { get; set; } = string.Empty;
     }

@@ -644,18 +644,18 @@ namespace POSServer.POSTerminals
                         case "getMerchantList":
                             {
                                 responseDTO = new List<Merchant>();
-                                List<Merchant> lm = this.GetReservedMerchants();
+                                List<Merchant> reservedMerchants = this.GetReservedMerchants();
                                 foreach (KeyValuePair<string, string> keyValuePair in root.@params)
                                 {
                                     if (!keyValuePair.Key.Equals("msgType"))
                                     {
-                                        string key = keyValuePair.Value;
+                                        string merchantName = keyValuePair.Value;
                                         try
                                         {
-                                            string? m = lm.FirstOrDefault(s => s.id == keyValuePair.Key)?.name;
-                                            if (!string.IsNullOrWhiteSpace(m))
+                                            string? reservedName = reservedMerchants.FirstOrDefault(s => s.id == keyValuePair.Key)?.name;
+                                            if (!string.IsNullOrWhiteSpace(reservedName))
                                             {
-                                                key = m;
+                                                merchantName = reservedName;
                                             }
                                         }
                                         catch (Exception ex)
@@ -666,7 +666,7 @@ namespace POSServer.POSTerminals
                                         new Merchant()
                                         {
                                             id = keyValuePair.Key,
-                                            name = key
+                                            name = merchantName
                                         }
                                         );
                                     }
@@ -831,20 +831,20 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO Purchase(PerformPurchaseDTO value)
         {
             Log.Information("Start run command \"Purchase\"");
-            object? tmp = null;
+            object? responseDTO = null;
             string command = $"{{\"method\":\"Purchase\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"discount\": \"\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"facepay\": \"false\"}}}}" + '\0';
             if (RunCommand(command))
             {
-                if (Response(ResponseData, out tmp))
+                if (Response(ResponseData, out responseDTO))
                 {
-                    if (tmp as BaseResponseDTO == null)
+                    if (responseDTO as BaseResponseDTO == null)
                     {
                         int code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty);
                         string msg = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty);
                         string error = string.Empty;
-                        if(tmp as Dictionary<string, object> != null)
+                        if(responseDTO as Dictionary<string, object> != null)
                         {
-                            if(tmp is Dictionary<string, object> dic)
+                            if(responseDTO is Dictionary<string, object> dic)
                             {
                                 if (dic.ContainsKey("msgType"))
                                 {
@@ -869,7 +869,7 @@ namespace POSServer.POSTerminals
                             }
                             
                             
-                            tmp = new BaseResponseDTO()
+                            responseDTO = new BaseResponseDTO()
                             {
                                 success = false,
                                 code = code,
@@ -879,7 +879,7 @@ namespace POSServer.POSTerminals
                         }
                         else
                         {
-                            tmp = new BaseResponseDTO()
+                            responseDTO = new BaseResponseDTO()
                             {
                                 success = false,
                                 code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -895,7 +895,7 @@ namespace POSServer.POSTerminals
             {
                 if (this.errorResponse.success)
                 {
-                    tmp = new BaseResponseDTO()
+                    responseDTO = new BaseResponseDTO()
                     {
                         success = false,
                         code = this.errorResponse.code,
@@ -903,23 +903,23 @@ namespace POSServer.POSTerminals
                     };
                 }
             }
-            if (tmp == null)
+            if (responseDTO == null)
             {
-                tmp = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
                     error = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty)
                 };
             }
-            Log.Information("Return: " + Newtonsoft.Json.JsonConvert.SerializeObject(tmp));
-            return (BaseResponseDTO)tmp;
+            Log.Information("Return: " + Newtonsoft.Json.JsonConvert.SerializeObject(responseDTO));
+            return (BaseResponseDTO)responseDTO;
         }
 
         public override BaseResponseDTO Refund(PerformVoidDTO value)
         {
             Log.Information("Start run command \"Refund\"");
-            object? tmp = null;
+            object? responseDTO = null;
             if (value.invoicenum.Length == 12 && string.IsNullOrWhiteSpace(value.rrn))
                 value.rrn = value.invoicenum;
             string command = string.IsNullOrWhiteSpace(value.rrn) ?
@@ -929,16 +929,16 @@ namespace POSServer.POSTerminals
                 $"{{\"method\":\"Refund\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"discount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.discount / 100.0))}\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"rrn\": \"{JsonText(value.rrn)}\"}}}}" + '\0';
             if (RunCommand(command))
             {
-                if (Response(ResponseData, out tmp))
+                if (Response(ResponseData, out responseDTO))
                 {
-                    if (tmp as BaseResponseDTO == null)
+                    if (responseDTO as BaseResponseDTO == null)
                     {
                         int code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty);
                         string msg = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty);
                         string error = string.Empty;
-                        if (tmp as Dictionary<string, object> != null)
+                        if (responseDTO as Dictionary<string, object> != null)
                         {
-                            if (tmp is Dictionary<string, object> dic)
+                            if (responseDTO is Dictionary<string, object> dic)
                             {
                                 if (dic.ContainsKey("msgType"))
                                 {
@@ -963,7 +963,7 @@ namespace POSServer.POSTerminals
                             }
                             
 
-                            tmp = new BaseResponseDTO()
+                            responseDTO = new BaseResponseDTO()
                             {
                                 success = false,
                                 code = code,
@@ -973,7 +973,7 @@ namespace POSServer.POSTerminals
                         }
                         else
                         {
-                            tmp = new BaseResponseDTO()
+                            responseDTO = new BaseResponseDTO()
                             {
                                 success = false,
                                 code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -987,7 +987,7 @@ namespace POSServer.POSTerminals
             {
                 if (this.errorResponse.success)
                 {
-                    tmp = new BaseResponseDTO()
+                    responseDTO = new BaseResponseDTO()
                     {
                         success = false,
                         code = this.errorResponse.code,
@@ -995,36 +995,36 @@ namespace POSServer.POSTerminals
                     };
                 }
             }
-            if (tmp == null)
+            if (responseDTO == null)
             {
-                tmp = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
                     msg = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty)
                 };
             }
-            Log.Information("Return: " + Newtonsoft.Json.JsonConvert.SerializeObject(tmp));
-            return (BaseResponseDTO)tmp;
+            Log.Information("Return: " + Newtonsoft.Json.JsonConvert.SerializeObject(responseDTO));
+            return (BaseResponseDTO)responseDTO;
         }
 
         public override BaseResponseDTO Void(PerformVoidDTO value)
         {
             Log.Information("Start run command \"Void\"");
-            object? tmp = null;
+            object? responseDTO = null;
             string command = string.IsNullOrWhiteSpace(value.rrn) ?
                 $"{{\"method\":\"Withdrawal\",\"step\":0,\"params\": {{\"invoiceNumber\": \"{JsonText(value.invoicenum)}\"}}}}" + '\0' :
                 $"{{\"method\":\"Refund\",\"step\":0,\"params\": {{\"amount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.amount / 100.0))}\",\"discount\": \"{string.Format(CultureInfo.InvariantCulture, "{0:F2}", (value.discount / 100.0))}\",\"merchantId\": \"{JsonText(value.merchant_id)}\",\"rrn\": \"{JsonText(value.rrn)}\"}}}}" + '\0';
             if (RunCommand(command))
             {
-                if (Response(ResponseData, out tmp))
+                if (Response(ResponseData, out responseDTO))
                 {
                     
                 }
             }
-            if (tmp == null)
+            if (responseDTO == null)
             {
-                tmp = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -1032,7 +1032,7 @@ namespace POSServer.POSTerminals
                 };
             }
 
-            return (BaseResponseDTO)tmp;
+            return (BaseResponseDTO)responseDTO;
         }
 
         private bool Ping(SerialPort client)
@@ -1385,10 +1385,10 @@ namespace POSServer.POSTerminals
             {
                 if (RunCommand($"{{\"method\":\"ServiceMessage\",\"step\":0,\"params\": {{\"msgType\": \"getMaskList\"}}}}\0"))
                 {
-                    object? mr;
-                    if (Response(ResponseData, out mr))
+                    object? responseDTO;
+                    if (Response(ResponseData, out responseDTO))
                     {
-                        merchants = (List<Merchant>)mr;
+                        merchants = (List<Merchant>)responseDTO;
                     }
                 }
             }
@@ -1402,16 +1402,16 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO GetBatchTotals(string merchant_id = "")
         {
             Log.Information("Start run command \"GetBatchTotals(" + merchant_id + ")\"");
-            object? tmp = null;
+            object? responseDTO = null;
             if (RunCommand($"{{\"method\":\"Audit\",\"step\":0,\"params\": {{\"merchantId\": \"{(string.IsNullOrWhiteSpace(merchant_id) ? "0" : JsonText(merchant_id))}\"}}}}\0"))
             {
-                if (Response(ResponseData, out tmp))
+                if (Response(ResponseData, out responseDTO))
                 {
                 }
             }
-            if (tmp == null)
+            if (responseDTO == null)
             {
-                tmp = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -1419,7 +1419,7 @@ namespace POSServer.POSTerminals
                 };
             }
 
-            return (BaseResponseDTO)tmp;
+            return (BaseResponseDTO)responseDTO;
         }
 
         public override BaseResponseDTO PrintBatchTotals(string merchant_id = "")
@@ -1431,17 +1431,17 @@ namespace POSServer.POSTerminals
         public override BaseResponseDTO PrintBatchJournal(string merchant_id = "")
         {
             Log.Information("Start run command \"PrintBatchJournal(" + merchant_id + ")\"");
-            object? mr = null;
+            object? responseDTO = null;
             if (RunCommand($"{{\"method\":\"PrintBatchJournal\",\"step\":0,\"params\": {{\"merchantId\": \"{(string.IsNullOrWhiteSpace(merchant_id) ? "0" : JsonText(merchant_id))}\"}}}}\0"))
             {
-                if (Response(ResponseData, out mr))
+                if (Response(ResponseData, out responseDTO))
                 {
                 }
             }
 
-            if (mr == null)
+            if (responseDTO == null)
             {
-                mr = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -1449,22 +1449,22 @@ namespace POSServer.POSTerminals
                 };
             }
 
-            return (BaseResponseDTO)mr;
+            return (BaseResponseDTO)responseDTO;
         }
 
         public override BaseResponseDTO Settlement(string merchant_id = "")
         {
             Log.Information("Start run command \"Settlement(" + merchant_id + ")\"");
-            object? tmp = null;
+            object? responseDTO = null;
             if (RunCommand($"{{\"method\":\"Verify\",\"step\":0,\"params\": {{\"merchantId\": \"{(string.IsNullOrWhiteSpace(merchant_id) ? "0" : JsonText(merchant_id))}\"}}}}\0"))
             {
-                if (Response(ResponseData, out tmp))
+                if (Response(ResponseData, out responseDTO))
                 {
                 }
             }
-            if (tmp == null)
+            if (responseDTO == null)
             {
-                tmp = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -1472,21 +1472,21 @@ namespace POSServer.POSTerminals
                 };
             }
 
-            return (BaseResponseDTO)tmp;
+            return (BaseResponseDTO)responseDTO;
         }
 
         public override BaseResponseDTO PrintLastSettleCopy(string merchant_id = "")
         {
             Log.Information("Start run command \"PrintLastSettleCopy(" + merchant_id + ")\"");
-            object? mr = null;
+            object? responseDTO = null;
             if (RunCommand($"{{\"method\":\"VerifyCopy\",\"step\":0,\"params\": {{\"merchantId\": \"{(string.IsNullOrWhiteSpace(merchant_id) ? "0" : JsonText(merchant_id))}\"}}}}\0"))
             {
-                if (Response(ResponseData, out mr))
+                if (Response(ResponseData, out responseDTO))
                 {}
             }
-            if(mr == null)
+            if(responseDTO == null)
             {
-                mr = new BaseResponseDTO()
+                responseDTO = new BaseResponseDTO()
                 {
                     success = false,
                     code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty),
@@ -1494,25 +1494,25 @@ namespace POSServer.POSTerminals
                 };
             }
 
-            return (BaseResponseDTO)mr;
+            return (BaseResponseDTO)responseDTO;
         }
         public Result VerificationResponse(string responseData)
         {
             Result result;
             try
             {
-                object? mt;
-                if (Response(responseData, out mt))
+                object? responseDTO;
+                if (Response(responseData, out responseDTO))
                 {
-                    result = Result.Ok(mt as BaseResponseDTO);
+                    result = Result.Ok(responseDTO as BaseResponseDTO);
                 }
                 else
                 {
                     ErrorResponse er = new ErrorResponse();
                     er.success = false;
-                    er.code = (mt as BaseResponseDTO).code;
-                    er.error = (mt as BaseResponseDTO).error;
-                    er.result = (mt as BaseResponseDTO).result;
+                    er.code = (responseDTO as BaseResponseDTO).code;
+                    er.error = (responseDTO as BaseResponseDTO).error;
+                    er.result = (responseDTO as BaseResponseDTO).result;
                     result = Result.Fail(er);
                 }
             }

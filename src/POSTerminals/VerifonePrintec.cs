@@ -111,17 +111,17 @@ namespace POSServer.POSTerminals
             {
                 Parameters parameters =  new Parameters();
 
-                parameters.values.Add(new Parameter() { action = PosApi.POS_HOST_RECORD, value = merchantId.ToString() });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_HOST_RECORD, value = merchantId.ToString() });
 
-                var tResult = block.RunCommand(Action.GetRecordData, parameters);
+                var recordResult = block.RunCommand(Action.GetRecordData, parameters);
 
-                if (tResult.Success)
+                if (recordResult.Success)
                 {
-                    switch (tResult)
+                    switch (recordResult)
                     {
-                        case Result<BaseResponseDTO> property:
+                        case Result<BaseResponseDTO> response:
 
-                            ResponseDTO resp = property._data.result;
+                            ResponseDTO resp = response._data.result;
 
                             if (resp.AdditionalProperties.TryGetValue(PosApi.POS_HOST_NAME, out object? name))
                                 res = (string)name;
@@ -154,10 +154,10 @@ namespace POSServer.POSTerminals
                     int num = 0;
                     switch (res)
                     {
-                        case Result<BaseResponseDTO> property:
+                        case Result<BaseResponseDTO> response:
 
-                            BaseResponseDTO recivedData = property._data;
-                            ResponseDTO resp = recivedData.result;
+                            BaseResponseDTO receivedData = response._data;
+                            ResponseDTO resp = receivedData.result;
 
                             if (resp.AdditionalProperties.TryGetValue(PosApi.POS_DATA, out object? count))
                             {
@@ -168,17 +168,17 @@ namespace POSServer.POSTerminals
                             {
                                 Parameters parameters = new Parameters();
 
-                                parameters.values.Add(new Parameter() { action = PosApi.POS_HOST_RECORD, value = i.ToString() });
+                                parameters.values.Add(new Parameter() { name = PosApi.POS_HOST_RECORD, value = i.ToString() });
 
-                                var tResult = block.RunCommand(Action.GetRecordData, parameters);
+                                var recordResult = block.RunCommand(Action.GetRecordData, parameters);
 
-                                if (tResult.Success)
+                                if (recordResult.Success)
                                 {
-                                    switch (tResult)
+                                    switch (recordResult)
                                     {
-                                        case Result<BaseResponseDTO> property2:
+                                        case Result<BaseResponseDTO> record:
 
-                                            ResponseDTO resp2 = property2._data.result;
+                                            ResponseDTO resp2 = record._data.result;
 
                                             if (resp2.AdditionalProperties.TryGetValue(PosApi.POS_HOST_NAME, out object? name))
                                                 merchants.Add(new Merchant()
@@ -215,25 +215,25 @@ namespace POSServer.POSTerminals
             {
 
                 Parameters parameters = new Parameters();
-                parameters.values.Add(new Parameter() { action = PosApi.POS_AMOUNT, value = value.amount.ToString() });
-                parameters.values.Add(new Parameter() { action = PosApi.POS_CURRENCY, value = "980" });
-                parameters.values.Add(new Parameter() { action = PosApi.POS_MERCHANT_ID, value = value.merchant_id });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_AMOUNT, value = value.amount.ToString() });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_CURRENCY, value = "980" });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_MERCHANT_ID, value = value.merchant_id });
                 try
                 {
-                    var tmp = block.RunCommand(Action.SalesSaleS, parameters);
+                    var commandResult = block.RunCommand(Action.SalesSaleS, parameters);
 
-                    switch (tmp)
+                    switch (commandResult)
                     {
-                        case Result<BaseResponseDTO> property2:
+                        case Result<BaseResponseDTO> done:
 
-                            res = property2._data;
+                            res = done._data;
                         break;
 
-                        case Result<ErrorResponse> property1:
+                        case Result<ErrorResponse> failed:
 
                             res.success = false;
-                            res.code = property1._data.code;
-                            res.error = property1._data.error;
+                            res.code = failed._data.code;
+                            res.error = failed._data.error;
 
                             break;
 
@@ -268,26 +268,26 @@ namespace POSServer.POSTerminals
 
                 Parameters parameters = new Parameters();
                 Action action = Action.SalesRefundS;
-                parameters.values.Add(new Parameter() { action = PosApi.POS_AMOUNT, value = value.amount.ToString() });
-                parameters.values.Add(new Parameter() { action = PosApi.POS_CURRENCY, value = "980" });
-                parameters.values.Add(new Parameter() { action = PosApi.POS_TRANS_CODE, value = value.rrn });
-                parameters.values.Add(new Parameter() { action = PosApi.POS_MERCHANT_ID, value = value.merchant_id });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_AMOUNT, value = value.amount.ToString() });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_CURRENCY, value = "980" });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_TRANS_CODE, value = value.rrn });
+                parameters.values.Add(new Parameter() { name = PosApi.POS_MERCHANT_ID, value = value.merchant_id });
                 try
                 {
-                    var tmp = block.RunCommand(action, parameters);
+                    var commandResult = block.RunCommand(action, parameters);
 
-                    switch (tmp)
+                    switch (commandResult)
                     {
-                        case Result<BaseResponseDTO> property2:
+                        case Result<BaseResponseDTO> done:
 
-                            res = property2._data;
+                            res = done._data;
                             break;
 
-                        case Result<ErrorResponse> property1:
+                        case Result<ErrorResponse> failed:
 
                             res.success = false;
-                            res.code = property1._data.code;
-                            res.error = property1._data.error;
+                            res.code = failed._data.code;
+                            res.error = failed._data.error;
 
                             break;
 
@@ -358,26 +358,26 @@ namespace POSServer.POSTerminals
                 {
                     parameters.values.Add(new Parameter()
                     {
-                        action = PosApi.POS_MERCHANT_ID,
+                        name = PosApi.POS_MERCHANT_ID,
                         value = merchant_id
                     });
                 }
                 try
                 {
-                    var tmp = block.RunCommand(action, parameters);
+                    var commandResult = block.RunCommand(action, parameters);
 
-                    switch (tmp)
+                    switch (commandResult)
                     {
-                        case Result<BaseResponseDTO> property2:
+                        case Result<BaseResponseDTO> done:
 
-                            res = property2._data;
+                            res = done._data;
                             break;
 
-                        case Result<ErrorResponse> property1:
+                        case Result<ErrorResponse> failed:
 
                             res.success = false;
-                            res.code = property1._data.code;
-                            res.error = property1._data.error;
+                            res.code = failed._data.code;
+                            res.error = failed._data.error;
 
                             break;
 

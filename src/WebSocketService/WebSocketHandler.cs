@@ -173,7 +173,7 @@ namespace POSServer.WebSocketService
         #region Route Pos
         case var path when path.StartsWith("/api/pos"):
           string device_cmd = (handler.Uri.Segments.Length == 5) ? handler.Uri.Segments[4].Replace("/", "") : (handler.Uri.Segments.Length == 4) ? handler.Uri.Segments[3].Replace("/", "") : "";
-          string device_id2 = (handler.Uri.Segments.Length == 5) ? handler.Uri.Segments[3].Replace("/", "") : "";
+          string pos_device_id = (handler.Uri.Segments.Length == 5) ? handler.Uri.Segments[3].Replace("/", "") : "";
           switch (device_cmd)
           {
             case "saveconfig":
@@ -183,12 +183,12 @@ namespace POSServer.WebSocketService
               };
               break;
             case "purchase":
-              if (Program.devices.ContainsKey(device_id2))
+              if (Program.devices.ContainsKey(pos_device_id))
               {
-                Program.devices[device_id2].AddConnection(socket);
+                Program.devices[pos_device_id].AddConnection(socket);
                 handler.OnMessage += async (_socket, message) =>
                 {
-                  handler.PurchaseTerminalMessage(device_id2, message);
+                  handler.PurchaseTerminalMessage(pos_device_id, message);
                 };
               }
               else
@@ -204,12 +204,12 @@ namespace POSServer.WebSocketService
               }
               break;
             case "cancel":
-              if (Program.devices.ContainsKey(device_id2))
+              if (Program.devices.ContainsKey(pos_device_id))
               {
-                Program.devices[device_id2].AddConnection(socket);
+                Program.devices[pos_device_id].AddConnection(socket);
                 handler.OnMessage += async (_socket, message) =>
                 {
-                  handler.CancelledTerminalMessage(device_id2, message);
+                  handler.CancelledTerminalMessage(pos_device_id, message);
                 };
               }
               else
@@ -225,12 +225,12 @@ namespace POSServer.WebSocketService
               }
               break;
             case "last-result":
-              if (Program.devices.ContainsKey(device_id2))
+              if (Program.devices.ContainsKey(pos_device_id))
               {
-                Program.devices[device_id2].AddConnection(socket);
+                Program.devices[pos_device_id].AddConnection(socket);
                 handler.OnMessage += async (_socket, message) =>
                 {
-                  handler.LastResultTerminalMessage(device_id2, message);
+                  handler.LastResultTerminalMessage(pos_device_id, message);
                 };
               }
               else
@@ -280,17 +280,17 @@ namespace POSServer.WebSocketService
         {
           SendAsync(_socket, JsonConvert.SerializeObject(rs_pos_info._data));
         }
-        else if (result is Result<HTTPValidationError> rs_busy_terminal)
+        else if (result is Result<HTTPValidationError> rs1)
         {
-          SendAsync(_socket, JsonConvert.SerializeObject(rs_busy_terminal._data));
+          SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
         }
-        else if (result is Result<ValidationError> rs_busy_terminal2)
+        else if (result is Result<ValidationError> rs2)
         {
-          SendAsync(_socket, JsonConvert.SerializeObject(rs_busy_terminal2._data));
+          SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
         }
-        else if (result is Result<ErrorResponse> rs_busy_terminal3)
+        else if (result is Result<ErrorResponse> rs3)
         {
-          SendAsync(_socket, JsonConvert.SerializeObject(rs_busy_terminal3._data));
+          SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
         }
         else
         {
@@ -399,10 +399,10 @@ namespace POSServer.WebSocketService
       try
       {
         Console.WriteLine("Purchase > " + data);
-        var j = JsonConvert.DeserializeObject<PerformPurchaseDTO>(data);
+        var value = JsonConvert.DeserializeObject<PerformPurchaseDTO>(data);
 
 
-        var rs = ServiceCommand.Purchase(device_id, j);
+        var rs = ServiceCommand.Purchase(device_id, value);
         if (rs is Result<BaseResponseDTO> rs1) result = JsonConvert.SerializeObject(rs1._data);
         else if (rs is Result<HTTPValidationError> rs2) result = JsonConvert.SerializeObject(rs2._data);
         else if (rs is Result<ValidationError> rs3) result = JsonConvert.SerializeObject(rs3._data);
@@ -440,9 +440,9 @@ namespace POSServer.WebSocketService
       try
       {
         Console.WriteLine("Cancel/Refund > " + data);
-        var j = JsonConvert.DeserializeObject<PerformVoidDTO>(data);
+        var value = JsonConvert.DeserializeObject<PerformVoidDTO>(data);
 
-        var rs = ServiceCommand.Cancel(device_id, j);
+        var rs = ServiceCommand.Cancel(device_id, value);
         if (rs is Result<BaseResponseDTO> rs1) SendAsync(_socket, JsonConvert.SerializeObject(rs1._data));
         else if (rs is Result<HTTPValidationError> rs2) SendAsync(_socket, JsonConvert.SerializeObject(rs2._data));
         else if (rs is Result<ValidationError> rs3) SendAsync(_socket, JsonConvert.SerializeObject(rs3._data));
