@@ -12,16 +12,16 @@ namespace POSServer
         {
             bool result = false;
 
-            ConnectProperties deviceConfig = deviceDTO.properties;
+            ConnectProperties previousProperties = deviceDTO.properties;
             deviceDTO.properties = null;
 
             try
             {
                 if (connectParams.TryGetProperty("mode", out JsonElement mode))
                 {
-                    if (Enum.TryParse(mode.GetString(), out ConnectType t))
+                    if (Enum.TryParse(mode.GetString(), out ConnectType connectType))
                     {
-                        switch (t)
+                        switch (connectType)
                         {
                             case ConnectType.tcp:
                                 deviceDTO.properties = JsonConvert.DeserializeObject<TCPConnectProperties>(connectParams.ToString());
@@ -38,7 +38,7 @@ namespace POSServer
 
                 if (deviceDTO.properties == null)
                 {
-                    deviceDTO.properties = deviceConfig;
+                    deviceDTO.properties = previousProperties;
                 }
                 else
                 {
@@ -49,7 +49,7 @@ namespace POSServer
             catch (Exception ex)
             {
                 Serilog.Log.Fatal(ex.Message ?? "");
-                deviceDTO.properties = deviceConfig;
+                deviceDTO.properties = previousProperties;
             }
 
             return result;

@@ -42,25 +42,25 @@ namespace POSServer
                     // Read configuration
                     try
                     {
-                        var POSTerms = JsonConvert.DeserializeObject<List<DeviceDTO>>(r.ReadToEnd());
+                        var devices = JsonConvert.DeserializeObject<List<DeviceDTO>>(r.ReadToEnd());
 
-                        foreach (var i in POSTerms)
+                        foreach (var device in devices)
                         {
-                            if (i != null)
+                            if (device != null)
                             {
-                                if (i.model == DeviceModel.Ingenico_Desk_3200)
+                                if (device.model == DeviceModel.Ingenico_Desk_3200)
                                 {
-                                    i.model = DeviceModel.Ingenico_All;
+                                    device.model = DeviceModel.Ingenico_All;
                                 }
 
-                                if (i.protocol == ProtocolType.none)
+                                if (device.protocol == ProtocolType.none)
                                 {
-                                    i.protocol = POSServer.POSTerminals.Terminals.GetProtocolType(i.model);
+                                    device.protocol = POSServer.POSTerminals.Terminals.GetProtocolType(device.model);
                                 }
                             }
 
-                            Add(i.id, i);
-                            Program.devices.Add(i.id, new POSServer.Device(i));
+                            Add(device.id, device);
+                            Program.devices.Add(device.id, new POSServer.Device(device));
                         }
                         Serilog.Log.Information("Load devices > " + JsonConvert.SerializeObject(Program.devices));
 
@@ -93,21 +93,21 @@ namespace POSServer
                         Directory.CreateDirectory(dir_config);
                 }
 
-                var _POSTerminals = new List<DeviceDTO>();
+                var devices = new List<DeviceDTO>();
 
                 foreach (var pos in this.POSTerminals)
                 {
                     pos.Value.connected = false;
-                    _POSTerminals.Add(pos.Value);
+                    devices.Add(pos.Value);
                 }
 
-                var JSON = JsonConvert.SerializeObject(_POSTerminals, Formatting.None, new JsonSerializerSettings
+                var json = JsonConvert.SerializeObject(devices, Formatting.None, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> { new StringEnumConverter() }
                 });
                 using (StreamWriter outputFile = new StreamWriter(fileConfig))
                 {
-                    outputFile.WriteLine(JSON); // Write the file.
+                    outputFile.WriteLine(json); // Write the file.
                     outputFile.Flush();
                     outputFile.Close();
                 }

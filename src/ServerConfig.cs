@@ -121,14 +121,14 @@ namespace POSServer
                 }
 
                 // Save Config
-                string JSON = JsonConvert.SerializeObject(this, Formatting.None, new JsonSerializerSettings
+                string json = JsonConvert.SerializeObject(this, Formatting.None, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> { new Newtonsoft.Json.Converters.StringEnumConverter() }
                 });
 
                 using (StreamWriter outputFile = new StreamWriter(fileConfig))
                 {
-                    outputFile.WriteLine(JSON); // Write the file.
+                    outputFile.WriteLine(json); // Write the file.
                     outputFile.Flush();
                     outputFile.Close();
                 }

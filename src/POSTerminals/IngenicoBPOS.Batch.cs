@@ -9,7 +9,7 @@ namespace POSServer.POSTerminals
         public override Merchants GetMerchants()
         {
             Log.Information("Start run command \"GetMerchants\"");
-            List<Merchant> Merchants = new List<Merchant>();
+            List<Merchant> merchants = new List<Merchant>();
             if (POSTerminal != null)
             {
                 if (CommOpenByType(config.mode))
@@ -24,7 +24,7 @@ namespace POSServer.POSTerminals
                             if (result.success && !string.IsNullOrWhiteSpace(result.result.merchant_id))
                             {
                                 Log.Information(string.Format("{0} => {1}", i, POSTerminal.MerchantID));
-                                Merchants.Add(new Merchant
+                                merchants.Add(new Merchant
                                 {
                                     id = i.ToString(),
                                     name = result.result.merchant_id
@@ -47,119 +47,119 @@ namespace POSServer.POSTerminals
             }
             return new Merchants
             {
-                merchants = Merchants.ToArray()
+                merchants = merchants.ToArray()
             };
         }
         public override BaseResponseDTO GetBatchTotals(String merchant_id = "")
         {
             Log.Information("Start run command \"GetBatchTotals(" + merchant_id + ")\"");
-            BaseResponseDTO Result = null;
-            if (OpenConnect(out Result))
+            BaseResponseDTO response = null;
+            if (OpenConnect(out response))
             {
-                byte _merchant_id = 0;
-                try { _merchant_id = byte.Parse(merchant_id); } catch (Exception e) { Log.Fatal(e.Message ?? ""); }
-                POSTerminal.GetBatchTotals(_merchant_id);
-                BaseResponseDTO r = ReturnValues();
-                Result.success = r.success;
-                Result.result = r.result;
+                byte merchantIdx = 0;
+                try { merchantIdx = byte.Parse(merchant_id); } catch (Exception e) { Log.Fatal(e.Message ?? ""); }
+                POSTerminal.GetBatchTotals(merchantIdx);
+                BaseResponseDTO returned = ReturnValues();
+                response.success = returned.success;
+                response.result = returned.result;
                 POSTerminal.CommClose();
-                return Result;
+                return response;
             }
             else
             {
-                return Result;
+                return response;
             }
         }
         public override BaseResponseDTO PrintBatchTotals(String merchant_id = "")
         {
             Log.Information("Start run command \"PrintBatchTotals(" + merchant_id + ")\"");
-            BaseResponseDTO Result = null;
-            if (OpenConnect(out Result))
+            BaseResponseDTO response = null;
+            if (OpenConnect(out response))
             {
-                byte _merchant_id = 0;
-                try { _merchant_id = byte.Parse(merchant_id); } catch (Exception e) { Log.Fatal(e.Message ?? ""); }
-                POSTerminal.PrintBatchTotals(_merchant_id);
-                BaseResponseDTO r = ReturnValues();
-                Result.success = r.success;
-                Result.result = r.result;
+                byte merchantIdx = 0;
+                try { merchantIdx = byte.Parse(merchant_id); } catch (Exception e) { Log.Fatal(e.Message ?? ""); }
+                POSTerminal.PrintBatchTotals(merchantIdx);
+                BaseResponseDTO returned = ReturnValues();
+                response.success = returned.success;
+                response.result = returned.result;
                 POSTerminal.CommClose();
-                return Result;
+                return response;
             }
             else
             {
-                return Result;
+                return response;
             }
         }
         public override BaseResponseDTO PrintBatchJournal(String merchant_id = "")
         {
             Log.Information("Start run command \"PrintBatchJournal(" + merchant_id + ")\"");
-            BaseResponseDTO Result = null;
-            if (OpenConnect(out Result))
+            BaseResponseDTO response = null;
+            if (OpenConnect(out response))
             {
-                byte _merchant_id = 0;
-                try { _merchant_id = byte.Parse(merchant_id); } catch (Exception e) { Log.Fatal(e.Message ?? ""); }
-                POSTerminal.PrintBatchJournal(_merchant_id);
-                BaseResponseDTO r = ReturnValues();
-                Result.success = r.success;
-                Result.result = r.result;
+                byte merchantIdx = 0;
+                try { merchantIdx = byte.Parse(merchant_id); } catch (Exception e) { Log.Fatal(e.Message ?? ""); }
+                POSTerminal.PrintBatchJournal(merchantIdx);
+                BaseResponseDTO returned = ReturnValues();
+                response.success = returned.success;
+                response.result = returned.result;
                 POSTerminal.CommClose();
-                return Result;
+                return response;
             }
             else
             {
-                return Result;
+                return response;
             }
         }
         public override BaseResponseDTO Settlement(String merchant_id = "")
         {
             Log.Information("Start run command \"Settlement(" + merchant_id + ")\"");
-            BaseResponseDTO Result = null;
-            if (OpenConnect(out Result))
+            BaseResponseDTO response = null;
+            if (OpenConnect(out response))
             {
                 try
                 {
-                    byte _merchant_id = string.IsNullOrWhiteSpace(merchant_id) ? (byte)0 : byte.Parse(merchant_id);
-                    POSTerminal.Settlement(_merchant_id);
-                    BaseResponseDTO r = ReturnValues();
-                    Result.success = r.success;
-                    Result.result = r.result;
+                    byte merchantIdx = string.IsNullOrWhiteSpace(merchant_id) ? (byte)0 : byte.Parse(merchant_id);
+                    POSTerminal.Settlement(merchantIdx);
+                    BaseResponseDTO returned = ReturnValues();
+                    response.success = returned.success;
+                    response.result = returned.result;
                 }
                 catch (Exception e)
                 {
                     Log.Fatal(e.Message ?? "");
                 }
                 POSTerminal.CommClose();
-                return Result;
+                return response;
             }
             else
             {
-                return Result;
+                return response;
             }
         }
         public override BaseResponseDTO PrintLastSettleCopy(String merchant_id = "")
         {
             Log.Information("Start run command \"PrintLastSettleCopy(" + merchant_id + ")\"");
-            BaseResponseDTO Result = null;
-            if (OpenConnect(out Result))
+            BaseResponseDTO response = null;
+            if (OpenConnect(out response))
             {
                 try
                 {
-                    byte _merchant_id = string.IsNullOrWhiteSpace(merchant_id) ? (byte)0 : byte.Parse(merchant_id);
-                    POSTerminal.PrintLastSettleCopy(_merchant_id);
-                    BaseResponseDTO r = ReturnValues();
-                    Result.success = r.success;
-                    Result.result = r.result;
+                    byte merchantIdx = string.IsNullOrWhiteSpace(merchant_id) ? (byte)0 : byte.Parse(merchant_id);
+                    POSTerminal.PrintLastSettleCopy(merchantIdx);
+                    BaseResponseDTO returned = ReturnValues();
+                    response.success = returned.success;
+                    response.result = returned.result;
                 }
                 catch (Exception e)
                 {
                     Log.Fatal(e.Message ?? "");
                 }
                 POSTerminal.CommClose();
-                return Result;
+                return response;
             }
             else
             {
-                return Result;
+                return response;
             }
         }
         public override Result BreakCurrentCommand()

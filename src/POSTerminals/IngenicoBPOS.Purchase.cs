@@ -36,26 +36,26 @@ namespace POSServer.POSTerminals
                 {
                     Log.Information("Runing command \"Purchase\"");
                     POSTerminal.Purchase(value.amount, value.discount, byte.Parse(value.merchant_id));
-                    var _ReturnValues = ReturnValues();
-                    if (_ReturnValues.success)
+                    var returned = ReturnValues();
+                    if (returned.success)
                     {
-                        if (string.IsNullOrEmpty(_ReturnValues.result?.rrn))
+                        if (string.IsNullOrEmpty(returned.result?.rrn))
                         {
-                            _ReturnValues.success = false;
+                            returned.success = false;
 
-                            Log.Fatal("Incorrect status 'success' for returns value. Data > " + JsonConvert.SerializeObject(_ReturnValues));
+                            Log.Fatal("Incorrect status 'success' for returns value. Data > " + JsonConvert.SerializeObject(returned));
                         }
                     }
-                    if (_ReturnValues.success)
+                    if (returned.success)
                     {
-                        result.result = _ReturnValues.result;
+                        result.result = returned.result;
 
                         if (isConfirmEnabled)
                         {
                             Log.Information("Runing command \"Confirm\"");
                             POSTerminal.Confirm();
-                            _ReturnValues = ReturnValues();
-                            if (_ReturnValues.success)
+                            returned = ReturnValues();
+                            if (returned.success)
                             {
                                 result.success = true;
 
@@ -65,10 +65,10 @@ namespace POSServer.POSTerminals
                                         result.code = 0;
                                     else
                                     {
-                                        var vOutput = 0;
-                                        if (Int32.TryParse(POSTerminal.LastErrorCode.ToString(), out vOutput))
+                                        var code = 0;
+                                        if (Int32.TryParse(POSTerminal.LastErrorCode.ToString(), out code))
                                         {
-                                            result.code = vOutput;
+                                            result.code = code;
                                         }
                                     }
                                 }
@@ -123,7 +123,7 @@ namespace POSServer.POSTerminals
                         }
 
                     }
-                    if (!_ReturnValues.success)
+                    if (!returned.success)
                     {
                         result.success = false;
                     }

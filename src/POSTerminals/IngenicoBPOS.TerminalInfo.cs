@@ -36,8 +36,8 @@ namespace POSServer.POSTerminals
                 }
                 else
                 {
-                    POSCode.Status pc = getStatusCode();
-                    if (pc == POSCode.Status.None)
+                    POSCode.Status statusCode = getStatusCode();
+                    if (statusCode == POSCode.Status.None)
                         result = Result.Fail(new ErrorResponse{   success = false,
                                  code = POSCode.Code(POSCode.Status.ResultCodeIsUnknown),
                                  error = (POSTerminal.LastErrorCode == 4 ?
@@ -48,15 +48,15 @@ namespace POSServer.POSTerminals
                                             ": Unknown error" : ": " + POSTerminal.LastErrorDescription)});
                     else
                         result = Result.Fail(new ErrorResponse{ success = false,
-                                           code = POSCode.Code(pc), error = POSCode.Description(pc, "en")});
+                                           code = POSCode.Code(statusCode), error = POSCode.Description(statusCode, "en")});
                 }
 
                 POSTerminal.CommClose();
                 return result;
             }
 
-            POSCode.Status ps = getStatusCode();
-            if (ps == POSCode.Status.None)
+            POSCode.Status status = getStatusCode();
+            if (status == POSCode.Status.None)
                 return Result.Fail(new ErrorResponse{   success = false,
                         code = POSCode.Code(POSCode.Status.ResultCodeIsUnknown),
                         error = (POSTerminal.LastErrorCode == 4 ?
@@ -67,7 +67,7 @@ namespace POSServer.POSTerminals
                                 ": Unknown error" : ": " + POSTerminal.LastErrorDescription)});
             else
                 return Result.Fail(new ErrorResponse{ success = false,
-                                    code = POSCode.Code(ps), error = POSCode.Description(ps, "en")});
+                                    code = POSCode.Code(status), error = POSCode.Description(status, "en")});
         }
 
         public override Dictionary<int, string> GetAcquirers()

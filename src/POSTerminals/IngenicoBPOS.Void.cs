@@ -35,27 +35,27 @@ namespace POSServer.POSTerminals
                 {
                     POSTerminal.Void(value.invoicenum, byte.Parse(value.merchant_id));
 
-                    var r = ReturnValues();
-                    if(r.success)
+                    var returned = ReturnValues();
+                    if(returned.success)
                     {
                         response.success = true;
                         response.code = POSTerminal.LastErrorCode;
-                        response.result = r.result;
+                        response.result = returned.result;
                     }
                     else
                     {
                         response.success = false;
-                        Interface.POSCode.Status sc = getStatusCode();
+                        Interface.POSCode.Status statusCode = getStatusCode();
 
-                        if(sc == Interface.POSCode.Status.None)
+                        if(statusCode == Interface.POSCode.Status.None)
                         {
                             response.code = Interface.POSCode.Code(Interface.POSCode.Status.ResultCodeIsUnknown);
                             response.error = $"{(POSTerminal.LastErrorCode != 4 ? $"ErrorCode={POSTerminal.LastErrorCode}" : $"ResponseCode={POSTerminal.ResponseCode}")} {(!string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) ? $": {POSTerminal.LastErrorDescription}" : ": Unknown error")}";
                         }
                         else
                         {
-                            response.code = Interface.POSCode.Code(sc);
-                            response.error = Interface.POSCode.Description(sc, "en");
+                            response.code = Interface.POSCode.Code(statusCode);
+                            response.error = Interface.POSCode.Description(statusCode, "en");
 
                             if(!string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription))
                             {
@@ -81,17 +81,17 @@ namespace POSServer.POSTerminals
             else
             {
                 response.success = false;
-                Interface.POSCode.Status sc = getStatusCode();
+                Interface.POSCode.Status statusCode = getStatusCode();
 
-                if(sc == Interface.POSCode.Status.None)
+                if(statusCode == Interface.POSCode.Status.None)
                 {
                     response.code = Interface.POSCode.Code(Interface.POSCode.Status.ResultCodeIsUnknown);
                     response.error = $"{(POSTerminal.LastErrorCode != 4 ? $"ErrorCode={POSTerminal.LastErrorCode}" : $"ResponseCode={POSTerminal.ResponseCode}")} {(!string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription) ? $": {POSTerminal.LastErrorDescription}" : ": Unknown error")}";
                 }
                 else
                 {
-                    response.code = Interface.POSCode.Code(sc);
-                    response.error = Interface.POSCode.Description(sc, "en");
+                    response.code = Interface.POSCode.Code(statusCode);
+                    response.error = Interface.POSCode.Description(statusCode, "en");
 
                     if(!string.IsNullOrWhiteSpace(POSTerminal.LastErrorDescription))
                     {

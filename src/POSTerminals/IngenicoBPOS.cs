@@ -140,14 +140,14 @@ namespace POSServer.POSTerminals
         /// Last finished operation result = ECR_COMMAND_COMPLETE 
         /// and last result message is specified => LastStatMsgCode = uiCode
         /// </summary>
-        public bool HookLastStatMsgCode(uint LastStatMsgCode, uint waitSec=0)
+        public bool HookLastStatMsgCode(uint statMsgCode, uint waitSec=0)
         {
             bool inWait=true;
             bool result=false;
             DateTime dtStart = DateTime.Now;
             while(inWait)
             {
-                if(POSTerminal.LastResult()==2 && LastStatMsgCode==POSTerminal.LastStatMsgCode) // ECR_COMMAND_COMPLETE
+                if(POSTerminal.LastResult()==2 && statMsgCode==POSTerminal.LastStatMsgCode) // ECR_COMMAND_COMPLETE
                 {
                     result=true;
                     inWait=false;
@@ -165,29 +165,29 @@ namespace POSServer.POSTerminals
             Log.Information($"WaitResponse({waitSec})");
             bool inWait=true;
             bool result=false;
-            int LastResult=0;
-            int LastStatMsgCode=0;
-            int lastStatMsgCode=0;
+            int lastResult=0;
+            int statMsgCode=0;
+            int loggedStatMsgCode=0;
             DateTime dtStart = DateTime.Now;
             while(inWait)
             {
-                LastResult = POSTerminal.LastResult;
-                if(LastResult==2) // ECR_COMMAND_COMPLETE
+                lastResult = POSTerminal.LastResult;
+                if(lastResult==2) // ECR_COMMAND_COMPLETE
                 {
                     // Find LastStatMsgCode
-                    LastStatMsgCode = POSTerminal.LastStatMsgCode;
-                    if( LastStatMsgCode!=0 && LastStatMsgCode!=lastStatMsgCode ) 
+                    statMsgCode = POSTerminal.LastStatMsgCode;
+                    if( statMsgCode!=0 && statMsgCode!=loggedStatMsgCode ) 
                     {
-                        lastStatMsgCode=LastStatMsgCode;
-                        Log.Information(string.Format("LastStatMsgCode={0}, LastStatMsgDescription={1}", LastStatMsgCode, POSTerminal.LastStatMsgDescription));
+                        loggedStatMsgCode=statMsgCode;
+                        Log.Information(string.Format("LastStatMsgCode={0}, LastStatMsgDescription={1}", statMsgCode, POSTerminal.LastStatMsgDescription));
                     }
                     Thread.Sleep(500);
                 }
                 else
                 {
-                    result = LastResult==0;
+                    result = lastResult==0;
                     inWait=false;
-                    Log.Information(string.Format("result={0}, LastResult={1}, LastStatMsgCode={2}, LastStatMsgDescription={3}", result, LastResult, LastStatMsgCode, POSTerminal.LastStatMsgDescription));
+                    Log.Information(string.Format("result={0}, LastResult={1}, LastStatMsgCode={2}, LastStatMsgDescription={3}", result, lastResult, statMsgCode, POSTerminal.LastStatMsgDescription));
                 }
                 if(inWait && (DateTime.Now-dtStart).TotalSeconds >= waitSec)
                 {
