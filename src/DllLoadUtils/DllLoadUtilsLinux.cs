@@ -79,7 +79,7 @@ public class DllLoadUtilsLinux : IDllLoadUtils
     T IDllLoadUtils.GetDelegate<T>(IntPtr libraryHandle, string functionName)
     {
         //Load the functions from the library
-        IntPtr lib = (IntPtr)dlsym(libraryHandle, functionName);
+        IntPtr lib = dlsym(libraryHandle, functionName);
         if (lib == IntPtr.Zero)
         {
             throw new Exception("Couldn't get function: " + functionName);

@@ -12,14 +12,14 @@ namespace POSSrv
         {
             Log.Information("Start run command \"Void\"");
 
-            BaseResponseDTO BaseObject = new BaseResponseDTO();
+            BaseResponseDTO response = new BaseResponseDTO();
 
             if (value == null)
             {
-                BaseObject.success = false;
-                BaseObject.code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty);
-                BaseObject.error = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty, "en");
-                return BaseObject;
+                response.success = false;
+                response.code = POSCode.Code(POSCode.Status.ValueIsNullOrEmpty);
+                response.error = POSCode.Description(POSCode.Status.ValueIsNullOrEmpty, "en");
+                return response;
             }
             else
             {
@@ -28,26 +28,26 @@ namespace POSSrv
                     try
                     {
                         POSTerminal.Void(value.invoicenum, byte.Parse(value.merchant_id));
-                        BaseResponseDTO BaseObject2 = ReturnValues();
-                        if (BaseObject2.success == true)
+                        BaseResponseDTO returned = ReturnValues();
+                        if (returned.success == true)
                         {
-                            BaseObject.success = true;
-                            BaseObject.code = POSTerminal.LastErrorCode;
-                            BaseObject.result = BaseObject2.result;
+                            response.success = true;
+                            response.code = POSTerminal.LastErrorCode;
+                            response.result = returned.result;
                         }
                         else
                         {
-                            BaseObject.success = false;
+                            response.success = false;
 
                             if (POSTerminal.LastStatMsgCode == 0)
                             {
-                                BaseObject.code = POSTerminal.LastErrorCode;
-                                BaseObject.error = POSTerminal.LastErrorDescription == null ? string.Empty : POSTerminal.LastErrorDescription;
+                                response.code = POSTerminal.LastErrorCode;
+                                response.error = POSTerminal.LastErrorDescription == null ? string.Empty : POSTerminal.LastErrorDescription;
                             }
                             else
                             {
-                                BaseObject.code = POSTerminal.LastStatMsgCode;
-                                BaseObject.error = POSTerminal.LastStatMsgDescription == null ? string.Empty : POSTerminal.LastStatMsgDescription;
+                                response.code = POSTerminal.LastStatMsgCode;
+                                response.error = POSTerminal.LastStatMsgDescription == null ? string.Empty : POSTerminal.LastStatMsgDescription;
                             }
 
                             POSTerminal.Cancel();
@@ -55,21 +55,21 @@ namespace POSSrv
                     }
                     catch (Exception ex)
                     {
-                        BaseObject.success = false;
-                        BaseObject.code = ex.HResult;
-                        BaseObject.error = ex.Message;
+                        response.success = false;
+                        response.code = ex.HResult;
+                        response.error = ex.Message;
                     }
 
                     POSTerminal.CommClose();
                 }
                 else
                 {
-                    BaseObject.success = false;
-                    BaseObject.code = POSTerminal.LastErrorCode;
-                    BaseObject.error = POSTerminal.LastErrorDescription;
+                    response.success = false;
+                    response.code = POSTerminal.LastErrorCode;
+                    response.error = POSTerminal.LastErrorDescription;
                 }
 
-                return BaseObject;
+                return response;
             }
         }
     }

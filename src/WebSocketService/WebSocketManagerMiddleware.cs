@@ -20,7 +20,6 @@ namespace POSServer.WebSocketService
       if (context.WebSockets.IsWebSocketRequest)
       {
         var socket = await context.WebSockets.AcceptWebSocketAsync();
-        var path = context.Request.Path;
 
         _connection.OnOpen(socket);
 
