@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 
 
-public class Const<defConsts, TValue> where defConsts : struct, Enum
+public class Const<TKey, TValue> where TKey : struct, Enum
 {
-    private readonly Dictionary<defConsts, TValue> _values = new();
+    private readonly Dictionary<TKey, TValue> _values = new();
 
-    public TValue this[defConsts key]
+    public TValue this[TKey key]
     {
         get
         {
@@ -18,12 +18,12 @@ public class Const<defConsts, TValue> where defConsts : struct, Enum
         set { _values[key] = ConvertValue<TValue>(value)!; }
     }
 
-    public void Add(defConsts key, TValue value)
+    public void Add(TKey key, TValue value)
     {
         _values.Add(key, value);
     }
 
-    public TValue GetValue(defConsts key)
+    public TValue GetValue(TKey key)
     {
         if (_values.ContainsKey(key))
         {
@@ -54,8 +54,8 @@ public class Const<defConsts, TValue> where defConsts : struct, Enum
         }
     }
 
-    public IEnumerator<KeyValuePair<defConsts, TValue>> GetEnumerator()
+    public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
     {
-        return (IEnumerator<KeyValuePair<defConsts, TValue>>)_values.GetEnumerator();
+        return _values.GetEnumerator();
     }
 }
