@@ -525,8 +525,8 @@ namespace POSServer.Controllers
                                 Terminal = new IngenicoBPOS(devConf);
                                 lock (Program.deviceObject) Program.deviceObject.Add(devConf.id, Terminal);
                             }
-                            var rezPing = Terminal.Ping();
-                            if (rezPing.Success)
+                            var pingResult = Terminal.Ping();
+                            if (pingResult.Success)
                             {
                                 devConf.connected = true;
                                 devOut = devConf;
@@ -534,7 +534,7 @@ namespace POSServer.Controllers
                             else
                             {
                                 ValidationError _validationError = new ValidationError();
-                                _validationError.msg = rezPing.Error;
+                                _validationError.msg = pingResult.Error;
                                 _validationError.type = "POS terminal";
                                 return UnprocessableEntity(_validationError);
                             }
@@ -546,8 +546,8 @@ namespace POSServer.Controllers
                                 Terminal = devConf.protocol == ProtocolType.PrivatJSON ? new PrivatJSON(devConf) : new VerifonePrintec(devConf);
                                 lock (Program.deviceObject) Program.deviceObject.Add(devConf.id, Terminal);
                             }
-                            var rezPingJSON = Terminal.Ping();
-                            if (rezPingJSON.Success)
+                            var pingResultJSON = Terminal.Ping();
+                            if (pingResultJSON.Success)
                             {
                                 devConf.connected = true;
                                 devOut = devConf;
@@ -555,7 +555,7 @@ namespace POSServer.Controllers
                             else
                             {
                                 ValidationError _validationError = new ValidationError();
-                                _validationError.msg = rezPingJSON.Error;
+                                _validationError.msg = pingResultJSON.Error;
                                 _validationError.type = "POS terminal";
                                 return UnprocessableEntity(_validationError);
                             }

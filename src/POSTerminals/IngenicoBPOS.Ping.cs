@@ -12,9 +12,6 @@ namespace POSServer.POSTerminals
             Log.Information("Start run command \"Ping\"");
             if (POSTerminal == null)
             {
-                var error = new ValidationError();
-                error.msg = "Driver not registered";
-                error.type = "POS terminal";
                 return Result.Fail<DeviceDTO>("Driver not registered");
             }
 

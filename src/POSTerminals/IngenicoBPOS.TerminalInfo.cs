@@ -14,7 +14,7 @@ namespace POSServer.POSTerminals
          */
         public override Result GetTerminalInfo()
         {
-            Log.Information("Start run command " + '"' + "GetTerminalInfo" + '"');
+            Log.Information("Start run command \"GetTerminalInfo\"");
             if (POSTerminal == null)
                 return Result.Fail(new ErrorResponse{ success = false,
                     code = POSCode.Code(POSCode.Status.DriverNotRegistered),
@@ -72,7 +72,7 @@ namespace POSServer.POSTerminals
 
         public override Dictionary<int, string> GetAcquirers()
         {
-            Log.Information("Start run command " + '"' + "GetAcquirers" + '"');
+            Log.Information("Start run command \"GetAcquirers\"");
             var acquirers = new Dictionary<int, string>();
 
             return acquirers;

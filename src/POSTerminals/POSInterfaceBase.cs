@@ -194,9 +194,7 @@ namespace POSServer.POSTerminals
         {
             Serilog.Log.Information("Start run command \"GetMerchants\"");
 
-            Dictionary<int, string> acquires = new Dictionary<int, string>();
-
-            POSServer.Merchant[] merchants = new POSServer.Merchant[acquires.Count];
+            POSServer.Merchant[] merchants = new POSServer.Merchant[0];
 
             return new Merchants() { merchants = merchants };
         }

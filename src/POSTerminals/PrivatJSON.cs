@@ -78,7 +78,7 @@ namespace POSServer.POSTerminals
             return quoted.Substring(1, quoted.Length - 2);
         }
 
-        private void SendCommand([MarshalAs(UnmanagedType.LPWStr)] string cmd)
+        private void SendCommand(string cmd)
         {
             try
             {
@@ -103,7 +103,7 @@ namespace POSServer.POSTerminals
             }
         }
 
-        private bool RunCommand([MarshalAs(UnmanagedType.LPWStr)] string cmd)
+        private bool RunCommand(string cmd)
         {
             Log.Information("Run command > " + cmd);
             byte[] data;
@@ -307,7 +307,7 @@ namespace POSServer.POSTerminals
         }
 
 
-        private bool SendCommandToCOM([MarshalAs(UnmanagedType.LPWStr)] string cmd)
+        private bool SendCommandToCOM(string cmd)
         {
             bool result = true;
             ResponseData = string.Empty;
@@ -799,13 +799,13 @@ namespace POSServer.POSTerminals
                         {
                         }
                         #region "deviceModel"
-                        string deviceModel;
-                        if (response.@params.TryGetValue("result", out deviceModel))
+                        string identifyResult;
+                        if (response.@params.TryGetValue("result", out identifyResult))
                         {
-                            bool r;
-                            if (bool.TryParse(deviceModel, out r))
+                            bool identified;
+                            if (bool.TryParse(identifyResult, out identified))
                             {
-                                if (r)
+                                if (identified)
                                 {
                                     string vendor, model;
                                     if (response.@params.TryGetValue("vendor", out vendor) && response.@params.TryGetValue("model", out model))

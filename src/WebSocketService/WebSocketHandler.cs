@@ -115,8 +115,8 @@ namespace POSServer.WebSocketService
       }
 
       // Assign variables
-      string PathBase = context.Request.Path.HasValue ? context.Request.Path.Value : string.Empty;
-      if (!PathBase.StartsWith("/api/devices", StringComparison.OrdinalIgnoreCase) && !PathBase.StartsWith("/api/pos", StringComparison.OrdinalIgnoreCase))
+      string requestPath = context.Request.Path.HasValue ? context.Request.Path.Value : string.Empty;
+      if (!requestPath.StartsWith("/api/devices", StringComparison.OrdinalIgnoreCase) && !requestPath.StartsWith("/api/pos", StringComparison.OrdinalIgnoreCase))
       {
         return;
       }
