@@ -47,7 +47,7 @@ public class Const<TKey, TValue> where TKey : struct, Enum
             {
                 return (T)Convert.ChangeType(value, typeof(T));
             }
-            catch (InvalidCastException)
+            catch (Exception e) when (e is InvalidCastException || e is FormatException)
             {
                 throw new ArgumentException($"Cannot convert value of type {value.GetType()} to {typeof(T)}");
             }

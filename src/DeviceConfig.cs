@@ -136,13 +136,16 @@ namespace POSServer
 
         public void Add(string device_id, DeviceDTO config)
         {
-            if (POSTerminals.ContainsKey(device_id))
+            lock (POSTerminals)
             {
-                POSTerminals[device_id] = config;
-            }
-            else
-            {
-                POSTerminals.Add(device_id, config);
+                if (POSTerminals.ContainsKey(device_id))
+                {
+                    POSTerminals[device_id] = config;
+                }
+                else
+                {
+                    POSTerminals.Add(device_id, config);
+                }
             }
         }
 
@@ -189,9 +192,12 @@ namespace POSServer
 
             var res = new List<DeviceDTO>();
 
-            foreach (KeyValuePair<string, DeviceDTO> kvp in POSTerminals)
+            lock (POSTerminals)
             {
-                res.Add(kvp.Value);
+                foreach (KeyValuePair<string, DeviceDTO> kvp in POSTerminals)
+                {
+                    res.Add(kvp.Value);
+                }
             }
             return res.ToArray();
         }

@@ -73,7 +73,7 @@ namespace POSServer
         /// <summary>Термін придатності картки у форматі РРММ</summary>
         [Description("Термін придатності картки у форматі РРММ")]
         [JsonProperty("exp_date", Required = Required.DisallowNull, NullValueHandling = NullValueHandling.Ignore)]
-        public string exp_date { set; get; } = DateTime.Now.ToString();
+        public string exp_date { set; get; }
 
         /// <summary>Номер чеку (застаріло)</summary>
         [Description("Номер чеку (застаріло)")]

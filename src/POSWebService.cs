@@ -124,6 +124,10 @@ namespace POSServer
                                     Send(JsonConvert.SerializeObject(vf));
                                 }
                                 break;
+                            default:
+                                res = GetDeviceData(method);
+                                Send(JsonConvert.SerializeObject(res is Result<DeviceDTO[]> devices ? devices._data : res));
+                                break;
                         }
                     }
                     else
@@ -264,7 +268,7 @@ namespace POSServer
 
             try
             {
-                res = ServiceCommand.GetDevices();
+                res = string.IsNullOrEmpty(device_id) ? ServiceCommand.GetDevices() : Result.Ok(Program.deviceConfig.POSTerminalsInfo().Where(device => device.id == device_id).ToArray());
             }
             catch (Exception ex)
             {

@@ -479,7 +479,7 @@ namespace POSServer.Controllers
                                             {
                                                 Converters = new List<Newtonsoft.Json.JsonConverter> { new Newtonsoft.Json.Converters.StringEnumConverter() }
                                             });
-            return Ok(jsonRes);
+            return Content(jsonRes, "application/json");
 
         }
 

@@ -57,8 +57,8 @@ namespace POSServer.DataStorage
                                                         TransactionData TEXT,
                                                         TransactionDate DATETIME
                                                     );
-                                                    CREATE INDEX IF NOT EXISTS idx_Id_Request ON Batch (Id_Request);
-                                                    CREATE INDEX IF NOT EXISTS idx_Id_Terminal ON Batch (Id_Terminal);
+                                                    CREATE INDEX IF NOT EXISTS idx_Batch_Id_Request ON Batch (Id_Request);
+                                                    CREATE INDEX IF NOT EXISTS idx_Batch_Id_Terminal ON Batch (Id_Terminal);
                                                    ";
                         dbManager.ExecuteNonQuery(createTableQuery);
                     }

@@ -107,10 +107,13 @@ namespace POSSrv
 
         public void Add(string device_id, DeviceDTO config)
         {
-            if (POSTerminals.ContainsKey(device_id)){
-                POSTerminals[device_id] = config;
-            }else{
-                POSTerminals.Add(device_id, config);
+            lock (POSTerminals)
+            {
+                if (POSTerminals.ContainsKey(device_id)){
+                    POSTerminals[device_id] = config;
+                }else{
+                    POSTerminals.Add(device_id, config);
+                }
             }
         }
 
@@ -137,9 +140,12 @@ namespace POSSrv
         {
             var retVal = new DeviceDTO[] { };
             var list = retVal.ToList();
-            foreach (var conf in POSTerminals)
+            lock (POSTerminals)
             {
-                list.Add(conf.Value);
+                foreach (var conf in POSTerminals)
+                {
+                    list.Add(conf.Value);
+                }
             }
             return list.ToArray();
         }

@@ -85,6 +85,7 @@ namespace POSServer.WebSocketService
               break;
           }
         });
+        if (_socket.State == WebSocketState.CloseReceived) await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
       }
       catch (Exception ex)
       {
@@ -259,6 +260,7 @@ namespace POSServer.WebSocketService
       }
 
       if (acceptSocket) await handler.Run();
+      else await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 
     public static void Map(IApplicationBuilder app)

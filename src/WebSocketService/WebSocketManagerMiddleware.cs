@@ -41,6 +41,7 @@ namespace POSServer.WebSocketService
                 break;
             }
           });
+          if (socket.State == WebSocketState.CloseReceived) await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
         }
         catch (WebSocketException)
         {

@@ -124,7 +124,7 @@ namespace POSServer.Tests
         {
             var (status, body) = await Post("/api/devices/register", $"{{\"id\":\"{id}\",\"name\":\"{id}\",\"type\":\"{type}\",\"model\":\"{model}\",\"protocol\":\"{protocol}\",\"properties\":{properties}}}");
             Assert.Equal(200, status);
-            return body.GetString();
+            return body.GetProperty("id").GetString();
         }
 
         // Sends one message over a WebSocket and returns the first answer.

@@ -203,7 +203,7 @@ namespace POSSrv.Controllers
                 return;
             }
             DeviceDTO device = new DeviceDTO { id = "", name = "", properties = connectParams };
-            switch(Enum.Parse(typeof(DeviceType), bank))
+            switch(Enum.TryParse(typeof(DeviceType), bank, out object bankType) ? bankType : null)
             {
                 case DeviceType.privatbank:
                     device.type= DeviceType.privatbank;
@@ -217,7 +217,7 @@ namespace POSSrv.Controllers
                     context.Response.Body.Write(bodyNot, 0, bodyNot.Length);
                     return;
             }
-            switch ((DeviceModel)Enum.Parse(typeof(DeviceModel), model))
+            switch (Enum.TryParse(typeof(DeviceModel), model, out object deviceModel) ? deviceModel : null)
             {
                 case DeviceModel.Ingenico_Desk_3200:
                     device.model = DeviceModel.Ingenico_Desk_3200;
@@ -316,7 +316,7 @@ namespace POSSrv.Controllers
                 error.type = "POS terminal";
                 return UnprocessableEntity(error);
             }
-            DeviceDTO result = new DeviceDTO();
+            DeviceDTO result = config;
             IPOSInterface? device = null;
             if (!(Program.deviceObject.TryGetValue(config.id, out device) && config.connected))
             {

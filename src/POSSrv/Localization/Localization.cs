@@ -58,7 +58,7 @@ namespace POSSrv.Localization
         public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures)
         {
             if (string.IsNullOrWhiteSpace(lang) || (!getLanguages().Contains(lang))) yield break;
-            string filePath = "Localization\\Localization.POSSrv." + lang + ".json";
+            string filePath = AppDomain.CurrentDomain.BaseDirectory + "\\Localization\\Localization.POSSrv." + lang + ".json";
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (StreamReader sReader = new StreamReader(fs))
             using (JsonTextReader reader = new JsonTextReader(sReader))
@@ -79,7 +79,7 @@ namespace POSSrv.Localization
         {
             if (string.IsNullOrWhiteSpace(lang) || (!getLanguages().Contains(lang))) return null;
             string currentLang = "locale_" + lang + "_" + key;
-            string json_path = "Localization\\Localization.POSSrv." + lang + ".json";
+            string json_path = AppDomain.CurrentDomain.BaseDirectory + "\\Localization\\Localization.POSSrv." + lang + ".json";
             if (File.Exists(Path.GetFullPath(json_path)))
             {
                 string str = GetValueFromJSON(key, Path.GetFullPath(json_path));

@@ -62,12 +62,15 @@ namespace POSSrv.WebSocketService
             _socket = socket;
             Uri = new Uri(($"{context.Request.Scheme}://{context.Request.Host}{context.Request.PathBase}{context.Request.Path}").ToLower());
         }
+        readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
         public async Task SendAsync(WebSocket socket, string message)
         {
             if (socket.State == WebSocketState.Open)
             {
                 byte[] mess = Encoding.UTF8.GetBytes(message);
-                await socket.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None);
+                await sendLock.WaitAsync();
+                try { await socket.SendAsync(new ArraySegment<byte>(mess, 0, mess.Length), WebSocketMessageType.Text, true, CancellationToken.None); }
+                finally { sendLock.Release(); }
             }
         }
         async Task Run()
@@ -88,6 +91,7 @@ namespace POSSrv.WebSocketService
                         case WebSocketMessageType.Close: OnClose(_socket); break;
                     }
                 });
+                if (_socket.State == WebSocketState.CloseReceived) await _socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
             }
             catch (Exception ex) { 
                 Log.Fatal(ex, "Unhandled error");
@@ -334,6 +338,7 @@ namespace POSSrv.WebSocketService
                             case WebSocketMessageType.Close: _connection.OnClose(socket); break;
                         }
                     });
+                    if (socket.State == WebSocketState.CloseReceived) await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
                 }
                 catch (WebSocketException)
                 {
