@@ -11,11 +11,13 @@ namespace DllLoadUtils
 
         #region DLL handlers loader and delegates declaration
         private static IDllLoadUtils dllLoadUtils = new DllLoadUtilsLinux();
-        static IntPtr dllHandle = IntPtr.Zero;
+        IntPtr dllHandle = IntPtr.Zero;
+        static int instances = 0;
         public int initializeStatus = 0;
 
         public CBPOSLib_Delegate(string libraryName)
         {
+            System.Threading.Interlocked.Increment(ref instances);
             dllHandle = dllLoadUtils.LoadLibrary(libraryName);
             if (dllHandle == IntPtr.Zero) return;
 
@@ -29,7 +31,8 @@ namespace DllLoadUtils
 
         ~CBPOSLib_Delegate()
         {
-            if (UninitializeBPOS != null) UninitializeBPOS();
+            if (System.Threading.Interlocked.Decrement(ref instances) == 0 && UninitializeBPOS != null) UninitializeBPOS();
+            if (dllHandle != IntPtr.Zero) dllLoadUtils.FreeLibrary(dllHandle);
             dllHandle = IntPtr.Zero;
         }
 
@@ -470,7 +473,7 @@ namespace DllLoadUtils
                 }
                 isSuccess = true;
             }
-            catch (Exception) { }
+            catch (Exception e) { Console.WriteLine(e.Message); }
             return isSuccess;
         }
     }

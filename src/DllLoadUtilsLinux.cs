@@ -35,7 +35,7 @@ namespace DllLoadUtils
         {
             if(File.Exists(fileName)) 
             {
-                IntPtr handle = dlopen(fileName, RTLD_LAZY | RTLD_NOW);
+                IntPtr handle = dlopen(fileName, RTLD_NOW);
 
                 IntPtr errPtr = dlerror();
                 if (errPtr != IntPtr.Zero)

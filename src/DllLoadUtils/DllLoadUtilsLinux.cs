@@ -30,7 +30,7 @@ public class DllLoadUtilsLinux : IDllLoadUtils
         var ptrHandle = IntPtr.Zero;
         if (File.Exists(fileName))
         {
-            ptrHandle = dlopen(Path.GetFullPath(fileName), RTLD_LAZY | RTLD_NOW);
+            ptrHandle = dlopen(Path.GetFullPath(fileName), RTLD_NOW);
 
             var ptrErr = dlerror();
             if (ptrErr != IntPtr.Zero)

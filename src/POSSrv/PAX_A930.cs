@@ -140,6 +140,7 @@ namespace POSSrv
                 }
                 catch (Exception ex_out)
                 {
+                    Log.Fatal(ex_out, "Unhandled error");
                     result = false;
                 }
 
@@ -259,6 +260,7 @@ namespace POSSrv
             try
             {
                 var responseObject = JsonConvert.DeserializeObject<RootObject>(responseData);
+                responseObject.@params ??= new Dictionary<string, string>();
 
                 bool msgTypeFound = responseObject.@params.ContainsKey("msgType");
 
@@ -386,9 +388,9 @@ namespace POSSrv
 
             try
             {
-                var client = new TcpClient(@config.ip.ToString(), (int)@config.portIP);
+                using var client = new TcpClient(@config.ip.ToString(), (int)@config.portIP);
                 var request = Encoding.ASCII.GetBytes(@"{""method"":""GetTerminalInfo"",""step"":0}" + "\0");
-                var stream = client.GetStream();
+                using var stream = client.GetStream();
 
                 stream.Write(request, 0, request.Length);
                 request = new byte[256];

@@ -66,6 +66,10 @@ namespace POSServer.POSTerminals
                     throw new ServiceCommandsExceptions(POSCode.Code(POSCode.Status.Exception), POSCode.Description(POSCode.Status.Exception, "en") + " > " + e.Message);
                 }
             }
+            catch (ServiceCommandsExceptions)
+            {
+                throw;
+            }
             catch (ArgumentException aex)
             {
                 throw new ServiceCommandsExceptions(POSCode.Code(POSCode.Status.ArgumentError), POSCode.Description(POSCode.Status.ArgumentError, "en") + " > " + aex.Message);

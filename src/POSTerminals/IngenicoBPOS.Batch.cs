@@ -127,6 +127,9 @@ namespace POSServer.POSTerminals
                 catch (Exception e)
                 {
                     Log.Fatal(e.Message ?? "");
+                    response.success = false;
+                    response.code = Interface.POSCode.Code(Interface.POSCode.Status.Exception);
+                    response.error = e.Message;
                 }
                 POSTerminal.CommClose();
                 return response;
@@ -153,6 +156,9 @@ namespace POSServer.POSTerminals
                 catch (Exception e)
                 {
                     Log.Fatal(e.Message ?? "");
+                    response.success = false;
+                    response.code = Interface.POSCode.Code(Interface.POSCode.Status.Exception);
+                    response.error = e.Message;
                 }
                 POSTerminal.CommClose();
                 return response;

@@ -133,6 +133,7 @@ namespace POSServer.POSTerminals
             if (POSTerminal.initializeStatus == 0) {
                 result = true;
             }
+            else lastValidationError.msg = $"Driver {pathLib} is not initialized: initializeStatus={POSTerminal.initializeStatus}";
             return result;
         }
 

@@ -120,7 +120,7 @@ namespace POSServer.POSTerminals
         {
             Boolean result = false;
 
-            if (String.IsNullOrEmpty(idProcess) && String.IsNullOrEmpty(idOperation))
+            if (String.IsNullOrEmpty(idProcess))
                 return result;
             lock (lockObject)
             {

@@ -155,7 +155,7 @@ namespace POSServer.POSTerminals
                     }
                     {
                         data = ms.GetBuffer();
-                        long length = data[ms.Length - 1] == 0x00 ? ms.Length - 1 : ms.Length;
+                        long length = ms.Length > 0 && data[ms.Length - 1] == 0x00 ? ms.Length - 1 : ms.Length;
                         ResponseData = Encoding.UTF8.GetString(data, 0, (int)length);
                     }
                 }
@@ -613,6 +613,7 @@ namespace POSServer.POSTerminals
                     (responseDTO as BaseResponseDTO).error += " => The response JSON string is invalid";
                     return false;
                 }
+                root.@params ??= new Dictionary<string, string>();
                 try
                 {
                     (responseDTO as BaseResponseDTO).success = !root.error;
@@ -773,7 +774,7 @@ namespace POSServer.POSTerminals
                 if (responseDTO as BaseResponseDTO == null)
                     responseDTO = new BaseResponseDTO();
                 (responseDTO as BaseResponseDTO).success = false;
-                (responseDTO as BaseResponseDTO).msg += (responseDTO as BaseResponseDTO).msg.IsNullOrEmpty() ? "" : "; " + ex.Message;
+                (responseDTO as BaseResponseDTO).msg += ((responseDTO as BaseResponseDTO).msg.IsNullOrEmpty() ? "" : "; ") + ex.Message;
                 (responseDTO as BaseResponseDTO).code = POSCode.Code(POSCode.Status.Exception);
                 (responseDTO as BaseResponseDTO).error = $"{POSCode.Description(POSCode.Status.Exception)}";
                 (responseDTO as BaseResponseDTO).error += " => " + ex.Message;
@@ -1308,8 +1309,8 @@ namespace POSServer.POSTerminals
             try
             {
                 byte[] data = Encoding.ASCII.GetBytes("{\"method\":\"ServiceMessage\",\"step\":0,\"params\": {\"msgType\": \"getMerchantList\"}}\0");
-                TcpClient client = new TcpClient(config.ip, (int)config.portIP);
-                NetworkStream nstream = client.GetStream();
+                using TcpClient client = new TcpClient(config.ip, (int)config.portIP);
+                using NetworkStream nstream = client.GetStream();
                 nstream.Write(data, 0, data.Length);
 
                 if (Program.devices.ContainsKey(id))

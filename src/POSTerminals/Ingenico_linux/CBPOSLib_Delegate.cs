@@ -12,7 +12,9 @@ namespace POSServer.POSTerminals.Ingenico_linux
         // загрузчик динамических библиотек
         private static IDllLoadUtils dllLoadUtils = new DllLoadUtilsLinux();
         // идентификатор библиотеки
-        private static IntPtr dllHandle = IntPtr.Zero;
+        private IntPtr dllHandle = IntPtr.Zero;
+        // число созданных экземпляров: библиотеку деинициализирует последний
+        private static int instances = 0;
 
         #region Делегаты
 
@@ -336,6 +338,7 @@ namespace POSServer.POSTerminals.Ingenico_linux
         /// <param name="libraryName">имя подключаемой библиотеки</param>
         public CBPOSLib_Delegate(string libraryName)
         {
+            Interlocked.Increment(ref instances);
             // загрузка библиотеки
             dllHandle = dllLoadUtils.LoadLibrary(libraryName);
             // если библиотеку загрузить не удалось
@@ -358,10 +361,11 @@ namespace POSServer.POSTerminals.Ingenico_linux
         /// </summary>
         ~CBPOSLib_Delegate()
         {
-            if (UninitializeBPOS != null)
+            if (Interlocked.Decrement(ref instances) == 0 && UninitializeBPOS != null)
                 UninitializeBPOS();
 
-            // Обнуление указателя на библиотеку
+            // Освобождение и обнуление указателя на библиотеку
+            if (dllHandle != IntPtr.Zero) dllLoadUtils.FreeLibrary(dllHandle);
             dllHandle = IntPtr.Zero;
         }
 
@@ -407,8 +411,9 @@ namespace POSServer.POSTerminals.Ingenico_linux
 
                 flag = true; // прикол фирменной библиотеки - она имеет не все функции, что указаны в хэдере
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
             }
 
             return flag;
